@@ -20,12 +20,14 @@ using EvmeTec.Testing;
 
 internal class Program
 {
-    private static async Task Main(string[] args)
+    internal static Func<bool> IsWindowsService { get; set; } = WindowsServiceHelpers.IsWindowsService;
+
+    internal static async Task Main(string[] args)
     {
         // The flag is detected before any parsing so that prompts, help output and the final error
         // report all honour JSON mode, even when the command line itself fails to parse.
         var json = args.Contains("--json", StringComparer.OrdinalIgnoreCase);
-        bool runningAsWindowsService = WindowsServiceHelpers.IsWindowsService();
+        bool runningAsWindowsService = IsWindowsService();
         string serviceFailureStage = "configuration";
         // Prompts are allowed only for an interactive operator. A script or JSON caller gets a
         // usage error naming every option instead of a read that would block on stdin.
@@ -624,7 +626,7 @@ internal class Program
                 else
                 {
                     string status = WindowsServiceControl.GetStatus("evmetec");
-                    IReadOnlyList<PassiveCheck> checks = PassiveDoctor.Read(dataRoot, status);
+                    IReadOnlyList<DoctorCheck> checks = PassiveDoctor.Read(dataRoot, status);
                     if (json)
                     {
                         Console.WriteLine(JsonSerializer.Serialize(new
@@ -638,12 +640,12 @@ internal class Program
                     else
                     {
                         Console.WriteLine("Passive doctor (no network requests or mail sent)");
-                        foreach (PassiveCheck check in checks)
+                        foreach (DoctorCheck check in checks)
                         {
                             Console.WriteLine($"[{check.Status}] {check.Name}: {check.Evidence}");
-                            if (check.Next != null)
+                            if (check.CorrectiveAction != null)
                             {
-                                Console.WriteLine("       Next: " + check.Next);
+                                Console.WriteLine("       Next: " + check.CorrectiveAction);
                             }
                         }
                     }
@@ -691,7 +693,7 @@ internal class Program
                 using JsonDocument status = JsonDocument.Parse(response);
                 // The usable flag is read before any branch because it decides the exit code in
                 // JSON mode too.
-                bool usable = status.RootElement.GetProperty("usable").GetBoolean();
+                bool usable = status.RootElement.GetProperty("active").GetBoolean();
                 if (json)
                 {
                     Console.WriteLine(OperatorJson.FromBytes(response));
@@ -699,15 +701,15 @@ internal class Program
                 else
                 {
                     Console.WriteLine(usable
-                        ? $"[PASS] certificate {status.RootElement.GetProperty("thumbprint").GetString()}, expires {status.RootElement.GetProperty("expires").GetDateTime():O}"
-                        : $"[FAIL] certificate {status.RootElement.GetProperty("state").GetString()}");
-                    if (status.RootElement.GetProperty("PendingRetirementThumbprint").ValueKind != JsonValueKind.Null)
+                        ? $"[PASS] certificate {status.RootElement.GetProperty("thumbprint").GetString()}, expires {status.RootElement.GetProperty("notAfter").GetDateTime():O}"
+                        : $"[FAIL] certificate {status.RootElement.GetProperty("status").GetString()}");
+                    if (status.RootElement.GetProperty("pendingRetirementThumbprint").ValueKind != JsonValueKind.Null)
                     {
                         Console.WriteLine(
                             "Pending retirement: " +
-                            status.RootElement.GetProperty("PendingRetirementThumbprint").GetString() +
+                            status.RootElement.GetProperty("pendingRetirementThumbprint").GetString() +
                             " after " +
-                            status.RootElement.GetProperty("PendingRetirementAfter").GetDateTimeOffset().ToString("O"));
+                            status.RootElement.GetProperty("pendingRetirementAfter").GetDateTimeOffset().ToString("O"));
                     }
                 }
                 Environment.ExitCode = usable ? 0 : 1;
@@ -1293,9 +1295,9 @@ internal class Program
                             LoggingLastFailureAt = fileLogging.LastFailureAt
                         }, AdminClient.JsonOptions);
                     return new AdminServer(credential, status,
-                        store: store,
-                        diagnosticMode: diagnosticMode,
-                        doctorHandler: async cancellationToken =>
+                        queueStore: store,
+                        diagnostics: diagnosticMode,
+                        doctor: async cancellationToken =>
                         {
                             using HttpClient licenseHttp = LicenseService.CreateHttpClient();
                             using HttpClient graphHttp = GraphTransport.CreateHttpClient();
@@ -1308,15 +1310,15 @@ internal class Program
                                 new LicenseService(licenseHttp, configuration),
                                 new GraphTransport(graphHttp)).RunAsync(cancellationToken);
                         },
-                        licenseStatusHandler: () =>
+                        licenseStatus: () =>
                         {
                             using HttpClient licenseHttp = LicenseService.CreateHttpClient();
                             return AdminLicenseStatus.From(new LicenseService(licenseHttp, configuration).Load());
                         },
-                        activateLicenseHandler: async (key, cancellationToken) =>
+                        activateLicense: async (key, cancellationToken) =>
                         {
                             using HttpClient licenseHttp = LicenseService.CreateHttpClient();
-                            Entitlement entitlement = await new LicenseService(licenseHttp, configuration)
+                            LicenseState entitlement = await new LicenseService(licenseHttp, configuration)
                                 .ActivateAsync(key, cancellationToken);
                             return AdminLicenseStatus.From(entitlement);
                         })

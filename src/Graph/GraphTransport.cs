@@ -132,7 +132,7 @@ public sealed partial class GraphTransport
         if (classification.Path == MimeDeliveryPath.Unsupported)
             return new DeliveryResult(DeliveryResultKind.PermanentFailure, "mime", classification.Reason ?? "Unsupported MIME structure");
         if (mime.CanSeek) mime.Position = 0;
-        if (classification.Path == MimeDeliveryPath.NativeMime)
+        if (classification.Path == MimeDeliveryPath.RawMime)
         {
             // Without envelope recipients the MIME is submitted exactly as received; otherwise the
             // headers are rewritten to match the envelope first.
@@ -158,7 +158,7 @@ public sealed partial class GraphTransport
                 return new DeliveryResult(DeliveryResultKind.PermanentFailure, "mime", normalizedClassification.Reason ?? "Unsupported MIME structure after recipient normalization");
             return await SendDraftAsync(tenantId, clientId, mailbox, certificateThumbprint, normalized, protectedTemporaryDirectory, cancellationToken, envelopeRecipients).ConfigureAwait(false);
         }
-        // Any path other than NativeMime or Unsupported goes through the draft flow, using the
+        // Any path other than RawMime or Unsupported goes through the draft flow, using the
         // original stream and the envelope recipients.
         return await SendDraftAsync(tenantId, clientId, mailbox, certificateThumbprint, mime, protectedTemporaryDirectory, cancellationToken, envelopeRecipients).ConfigureAwait(false);
     }

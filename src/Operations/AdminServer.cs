@@ -103,14 +103,14 @@ internal sealed partial class AdminServer : IHostedService, IDisposable
                 if (encoded.Length <= 1024 * 1024) return (200, encoded); if (end <= 1) return (413, null); end /= 2;
             }
         }
-        if (path == "/queue/retry-all") return method != "POST" ? (405, null) : !await queueStore!.RetryAsync(null, cancellationToken) ? (409, null) : (200, JsonSerializer.SerializeToUtf8Bytes(new { retried = true, id = (string?)null }));
+        if (path == "/queue/retry-all") return method != "POST" ? (405, null) : (200, JsonSerializer.SerializeToUtf8Bytes(new { retried = await queueStore!.RetryAllAsync(cancellationToken), id = (string?)null }));
         var parts = path.Split('/');
         // Only the canonical lowercase "D" form of the id matches, so an uppercase GUID gets 404
         // instead of being normalised.
         if (parts.Length is not (3 or 4) || parts[1] != "queue" || !Guid.TryParseExact(parts[2], "D", out var id) || parts[2] != id.ToString("D")) return (404, null);
         if (parts.Length == 4) return parts[3] != "retry" ? (404, null) : method != "POST" ? (405, null) : !await queueStore!.RetryAsync(parts[2], cancellationToken) ? (409, null) : (200, JsonSerializer.SerializeToUtf8Bytes(new { retried = true, id = parts[2] }));
         return method == "GET" ? await queueStore!.GetQueueAsync(parts[2], cancellationToken) is not { } item ? (404, null) : (200, JsonSerializer.SerializeToUtf8Bytes<object>(item))
-            : method == "DELETE" ? !await queueStore!.DeleteAsync(parts[2], cancellationToken) ? (404, null) : (200, JsonSerializer.SerializeToUtf8Bytes(new { id = parts[2], deleted = true })) : (405, null);
+            : method == "DELETE" ? !await queueStore!.DeleteFinalMessageAsync(parts[2], cancellationToken) ? (404, null) : (200, JsonSerializer.SerializeToUtf8Bytes(new { id = parts[2], deleted = true })) : (405, null);
     }
 
     private async Task<(int Statusus, byte[]? Body)> DevicesAsync(string method, string path, CancellationToken cancellationToken)

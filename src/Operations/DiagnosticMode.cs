@@ -31,6 +31,8 @@ public sealed class DiagnosticMode
         return expiresAt;
     }
 
+    public bool IsEnabled() => ExpiresAt() is not null;
+
     public void Disable()
     {
         File.Delete(path);

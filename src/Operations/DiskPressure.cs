@@ -25,3 +25,10 @@ public static class DiskPressure
         reservedBytes <= availableBytes - StopBytes &&
         requestedBytes <= availableBytes - StopBytes - reservedBytes;
 }
+
+public enum DiskPressureState
+{
+    Healthy,
+    Warning,
+    Stop
+}

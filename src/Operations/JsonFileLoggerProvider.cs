@@ -8,6 +8,7 @@ using Serilog.Core;
 using Serilog.Events;
 using Serilog.Formatting;
 using Serilog.Parsing;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
 
 namespace EvmeTec.Operations;
 

@@ -1,5 +1,4 @@
 using System.Net;
-using EvmeTec.Exchange;
 using EvmeTec.Policy;
 
 namespace EvmeTec.Operations;

@@ -6,6 +6,9 @@ internal static class StartupEvidence
         "EvmeTec service startup or runtime failed. New SMTP submissions may be unavailable; " +
         "previously accepted mail remains in the durable queue. Inspect Windows SCM, passive doctor and protected local evidence before repair. " +
         "No exception content is recorded.";
+    // Owned by the command line issue.
+    internal static StartupObservation Read(DateTimeOffset since, int max) => throw new NotImplementedException();
+
     internal static void RecordServiceFailure(string stage, Exception error)
     {
         if (!OperatingSystem.IsWindows()) return;

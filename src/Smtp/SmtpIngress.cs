@@ -119,13 +119,13 @@ public sealed class SmtpIngress : IHostedService, IAsyncDisposable
         };
         // Clearing the endpoint on stop keeps IsListening false once the listener is gone.
         listenerFactory.EndpointStopped += (_, _) => BoundEndpoint = null;
-        services.Add<IEndpointListenerFactory>(listenerFactory);
-        services.Add<IMessageStore>(new DurableMessageStore(queueStore, configuration, licenseService, availableDiskBytes, logger));
-        services.Add<IMailboxFilter>(new PolicyMailboxFilter(
+        services.Add(listenerFactory);
+        services.Add(new DurableMessageStore(queueStore, configuration, licenseService, availableDiskBytes, logger));
+        services.Add(new PolicyMailboxFilter(
             queueStore, configuration, availableDiskBytes));
         // The authenticator is called synchronously here, so it blocks the session until the
         // device lookup finishes.
-        services.Add<IUserAuthenticator>(new DelegatingUserAuthenticator((context, user, password) =>
+        services.Add(new DelegatingUserAuthenticator((context, user, password) =>
             new DeviceAuthenticator(queueStore).AuthenticateAsync(
                 context, user, password, CancellationToken.None).GetAwaiter().GetResult()));
         // Slots are admitted on SessionCreated and released on completion, cancellation, or fault.

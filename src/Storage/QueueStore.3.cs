@@ -7,19 +7,6 @@ using Microsoft.Data.Sqlite;
 
 namespace EvmeTec.Storage;
 
-/// <summary>
-/// Thrown when the queue database is at a schema version this build does not support, either
-/// newer than it understands or older than the compatibility window.
-/// </summary>
-public sealed class SchemaVersionException : InvalidOperationException
-{
-    public long FoundVersion { get; }
-    public SchemaVersionException(long foundVersion)
-        : base($"The queue database is at schema version {foundVersion}, which this build does not support (expected a version from {QueueSchema.MinSchemaVersion} to {QueueSchema.SchemaVersion}).")
-    {
-        FoundVersion = foundVersion;
-    }
-}
 
 public sealed record EnqueueResult(bool Inserted, string Id);
 
@@ -57,53 +44,6 @@ public sealed class QueueStore
     /// text.
     /// </summary>
     public string PayloadPath(string id) => Path.Combine(_payloadDirectory, id + ".json");
-
-    /// <summary>
-    /// Initializes the database: creates the schema on a fresh file, migrates an older one
-    /// up to <see cref="QueueSchema.SchemaVersion"/>, or rejects a version this build does not
-    /// support. Migrations are applied forward in order and the schema version is recorded per
-    /// migration, so a database last touched by build N-1 is brought up to N without losing
-    /// data, and an interrupted migration resumes from the next unapplied step.
-    /// </summary>
-    /// <exception cref="SchemaVersionException">
-    /// The database is newer than <see cref="QueueSchema.SchemaVersion"/>, or older than
-    /// <see cref="QueueSchema.MinSchemaVersion"/> with no forward migration available.
-    /// </exception>
-    public async Task InitializeAsync(CancellationToken cancellationToken = default)
-    {
-        await using var conn = await OpenConnectionAsync(cancellationToken);
-
-        long current = await ReadSchemaVersionAsync(conn, cancellationToken);
-        if (current == QueueSchema.SchemaVersion)
-        {
-            return;
-        }
-
-        if (current == 0)
-        {
-            // Fresh database: create the current schema outright.
-            await ExecAsync(conn, QueueSchema.CreateStatements, cancellationToken);
-            // The version is stamped only after every create statement has run. If creation stops
-            // partway, user_version stays 0 and the next start runs CreateStatements again, so
-            // those statements must tolerate objects that already exist.
-            await StampSchemaVersionAsync(conn, QueueSchema.SchemaVersion, cancellationToken);
-            return;
-        }
-
-        if (current > QueueSchema.SchemaVersion)
-        {
-            throw new SchemaVersionException(current);
-        }
-
-        // The range check against MinSchemaVersion runs before any migration, so a database below
-        // the window is never partly migrated.
-        if (current < QueueSchema.MinSchemaVersion)
-        {
-            throw new SchemaVersionException(current);
-        }
-
-        await MigrateAsync(conn, current, cancellationToken);
-    }
 
     public async Task<EnqueueResult> TryEnqueueAsync(
         string id,
@@ -428,53 +368,6 @@ public sealed class QueueStore
         await tx.CommitAsync(cancellationToken);
     }
 
-    public async Task<bool> DeleteFinalMessageAsync(string id, CancellationToken cancellationToken = default)
-    {
-        await using var conn = await OpenConnectionAsync(cancellationToken);
-        await using var tx = (SqliteTransaction)await conn.BeginTransactionAsync(cancellationToken);
-
-        string? state = null;
-        await using (var select = conn.CreateCommand())
-        {
-            select.Transaction = tx;
-            select.CommandText = "SELECT state FROM messages WHERE id=$id";
-            select.Parameters.AddWithValue("$id", id);
-            await using var sr = await select.ExecuteReaderAsync(cancellationToken);
-            if (await sr.ReadAsync(cancellationToken))
-            {
-                state = sr.GetString(0);
-            }
-        }
-
-        // An unknown id is reported as false instead of throwing, so deleting the same id twice is
-        // harmless.
-        if (state is null)
-        {
-            await tx.RollbackAsync(cancellationToken);
-            return false;
-        }
-
-        // Only final states may be deleted, so a row that is pending, sending or failed can never
-        // lose its record or payload through this method.
-        if (state is not ("dead" or "sent"))
-        {
-            throw new InvalidOperationException("Only dead or sent messages may be deleted.");
-        }
-
-        var payloadPath = PayloadPath(id);
-        await using (var del = conn.CreateCommand())
-        {
-            del.Transaction = tx;
-            del.CommandText = "DELETE FROM messages WHERE id=$id";
-            del.Parameters.AddWithValue("$id", id);
-            await del.ExecuteNonQueryAsync(cancellationToken);
-        }
-        await tx.CommitAsync(cancellationToken);
-        // As in MarkSentAsync, the file goes only after the row deletion has committed.
-        DeletePayloadBestEffort(payloadPath);
-        return true;
-    }
-
     public async Task<QueueHealth> ReadHealthAsync(CancellationToken cancellationToken = default)
     {
         await using var conn = await OpenConnectionAsync(cancellationToken);
@@ -534,95 +427,6 @@ public sealed class QueueStore
     private sealed record MessageRow(
         string Id, string State, string FromAddress, string RecipientsJson,
         string RawMessagePath, int AttemptCount);
-
-    private async Task<SqliteConnection> OpenConnectionAsync(CancellationToken cancellationToken)
-    {
-        var conn = new SqliteConnection(_config.ConnectionString);
-        await conn.OpenAsync(cancellationToken);
-
-        await using var pragma = conn.CreateCommand();
-        pragma.CommandText = "PRAGMA journal_mode=WAL; PRAGMA busy_timeout=30000; PRAGMA foreign_keys=ON;";
-        await pragma.ExecuteNonQueryAsync(cancellationToken);
-        return conn;
-    }
-
-    private static async Task<long> ReadSchemaVersionAsync(SqliteConnection conn, CancellationToken cancellationToken)
-    {
-        await using var cmd = conn.CreateCommand();
-        cmd.CommandText = "PRAGMA user_version;";
-        var version = (long?)await cmd.ExecuteScalarAsync(cancellationToken);
-        return version ?? 0;
-    }
-
-    private static async Task StampSchemaVersionAsync(SqliteConnection conn, long version, CancellationToken cancellationToken)
-    {
-        await using var cmd = conn.CreateCommand();
-        cmd.CommandText = $"PRAGMA user_version={version};";
-        await cmd.ExecuteNonQueryAsync(cancellationToken);
-    }
-
-    /// <summary>
-    /// Applies forward migrations from <paramref name="fromVersion"/> up to
-    /// <see cref="QueueSchema.SchemaVersion"/>, in order. Each step runs in its own transaction and
-    /// stamps its target version on success, so an interrupted migration resumes at the next
-    /// unapplied step rather than repeating completed work.
-    /// </summary>
-    private static async Task MigrateAsync(SqliteConnection conn, long fromVersion, CancellationToken cancellationToken)
-    {
-        // Migrations is keyed by the source version, and each step lifts the schema by one. For
-        // example, going from 3 to 5 runs the scripts at keys 3 and 4, stamping 4 and then 5.
-        for (var step = fromVersion; step < QueueSchema.SchemaVersion; step++)
-        {
-            // A missing key anywhere between fromVersion and SchemaVersion stops the upgrade at
-            // that step. The exception reports the version the database is stuck at, and earlier
-            // steps stay committed.
-            if (!QueueSchema.Migrations.TryGetValue(step, out var script))
-            {
-                // Gap in the chain: this build cannot bring the database up to SchemaVersion.
-                throw new SchemaVersionException(step);
-            }
-
-            var target = step + 1;
-            await using var tx = await conn.BeginTransactionAsync(cancellationToken);
-
-            foreach (var statement in script)
-            {
-                await using var cmd = conn.CreateCommand();
-                cmd.Transaction = (SqliteTransaction)tx;
-                cmd.CommandText = statement;
-                await cmd.ExecuteNonQueryAsync(cancellationToken);
-            }
-
-            await using (var stamp = conn.CreateCommand())
-            {
-                stamp.Transaction = (SqliteTransaction)tx;
-                // The stamp runs inside the step's transaction, so the script's changes and the
-                // new user_version commit together or not at all.
-                stamp.CommandText = $"PRAGMA user_version={target};";
-                await stamp.ExecuteNonQueryAsync(cancellationToken);
-            }
-
-            await tx.CommitAsync(cancellationToken);
-        }
-    }
-
-    private static async Task ExecAsync(SqliteConnection conn, IEnumerable<string> statements, CancellationToken cancellationToken)
-    {
-        foreach (var sql in statements)
-        {
-            await using var cmd = conn.CreateCommand();
-            cmd.CommandText = sql;
-            await cmd.ExecuteNonQueryAsync(cancellationToken);
-        }
-    }
-
-    private static void DeletePayloadBestEffort(string? path)
-    {
-        if (path is not null && File.Exists(path))
-        {
-            File.Delete(path);
-        }
-    }
 
     private static string SanitizeText(string? text)
     {

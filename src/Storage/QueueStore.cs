@@ -45,7 +45,7 @@ public sealed partial class QueueStore
     }
 
     public Task<DispatchMessage?> ClaimNextAsync(CancellationToken cancellationToken = default) =>
-        ClaimNextAsync(DateTimeOffset.UtcNow, cancellationToken);
+        TryClaimAsync(DateTimeOffset.UtcNow, cancellationToken);
 
     /// <summary>
     /// Marks a claimed message as permanently corrupted inside the caller's open transaction.
@@ -344,14 +344,14 @@ public sealed partial class QueueStore
         return true;
     }
 
-    public async Task<(long messages, long bytes)> GetQueueTotalsAsync(CancellationToken cancellationToken = default)
+    public async Task<(long Messages, long Bytes)> GetQueueTotalsAsync(CancellationToken cancellationToken = default)
     {
         using var connection = await OpenConnectionAsync(cancellationToken);
         // Dead messages are left out here; they are included in the spool capacity totals below.
         return await ReadQueueTotalsAsync(connection, includeDead: false, cancellationToken);
     }
 
-    public async Task<(long messages, long bytes)> GetSpoolCapacityTotalsAsync(CancellationToken cancellationToken = default)
+    public async Task<(long Messages, long Bytes)> GetSpoolCapacityTotalsAsync(CancellationToken cancellationToken = default)
     {
         using var connection = await OpenConnectionAsync(cancellationToken);
         var (messages, bytes) = await ReadQueueTotalsAsync(connection, includeDead: true, cancellationToken);
@@ -368,7 +368,7 @@ public sealed partial class QueueStore
         return (messages, bytes);
     }
 
-    private static async Task<(long messages, long bytes)> ReadQueueTotalsAsync(SqliteConnection connection, bool includeDead, CancellationToken cancellationToken)
+    private static async Task<(long Messages, long Bytes)> ReadQueueTotalsAsync(SqliteConnection connection, bool includeDead, CancellationToken cancellationToken)
     {
         await using var command = connection.CreateCommand();
         command.CommandText = includeDead

@@ -50,10 +50,10 @@ public static class CrashTestHarness
         var store = mode == "smtp" && args.Length == 6
             ? new QueueStore(
                 Path.Combine(root, "state.db"),
-                IsRunningAsService: false,
+                readOnly: false,
                 Enum.Parse<SqliteCacheMode>(args[4]),
                 bool.Parse(args[5]))
-            : new QueueStore(Path.Combine(root, "state.db"), IsRunningAsService: false);
+            : new QueueStore(Path.Combine(root, "state.db"), readOnly: false);
         await store.InitializeAsync();
         if (mode == "write-pragmas")
         {
@@ -62,7 +62,7 @@ public static class CrashTestHarness
             // SQLite reports FULL as synchronous 2.
             store = new QueueStore(
                 Path.Combine(root, "state.db"),
-                IsRunningAsService: false,
+                readOnly: false,
                 observedCacheMode: SqliteCacheMode.Default,
                 commitVerificationEnabled: false)
             {
