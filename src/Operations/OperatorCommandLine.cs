@@ -108,6 +108,7 @@ public static class OperatorCommandLine
         return diagnostics;
     }
 
+    /// <summary>A bare "setup" configures the host, so the command parses without a subcommand.</summary>
     private static Command Setup()
     {
         var setup = new Command("setup", "Configure the SMTP listener, limits and identity certificate.");
@@ -119,6 +120,7 @@ public static class OperatorCommandLine
             new Option<string>("--out-of-scope") { Description = "A different mailbox that must be denied." },
             new Option<string>("--tenant") { Description = "Microsoft 365 tenant ID or domain." }
         });
+        setup.SetAction(_ => 0);
         return setup;
     }
 }
