@@ -21,7 +21,7 @@ internal static class OperatorCommandCatalog
     {
         // Recursive options declared on ancestors are included with the command's own options;
         // hidden ones are dropped and the rest are sorted ordinally for stable output.
-        var options = command.Parents.OfType<Command>().SelectMany(parent => parent.Options.Where(option => option.Recursive)).Concat(command.Options).Where(option => !option.Hidden).OrderBy(option => option.Name, StringComparer.Ordinal)
+        var options = Ancestors(command).SelectMany(parent => parent.Options.Where(option => option.Recursive)).Concat(command.Options).Where(option => !option.Hidden).OrderBy(option => option.Name, StringComparer.Ordinal)
             .Select(option => new { name = option.Name, aliases = option.Aliases.Order(StringComparer.Ordinal).ToArray(), description = option.Description ?? "", type = TypeName(option.ValueType), required = option.Required, min_values = option.Arity.MinimumNumberOfValues, max_values = option.Arity.MaximumNumberOfValues, recursive = option.Recursive, effects = option.Name == "--live" ? EffectsFor(["doctor", "--live"]) : null }).ToArray();
         // Each command is emitted before its visible subcommands, giving a depth-first, ordinally
         // sorted list.
@@ -29,6 +29,11 @@ internal static class OperatorCommandCatalog
         foreach (var subcommand in command.Subcommands.Where(subcommand => !subcommand.Hidden).OrderBy(subcommand => subcommand.Name, StringComparer.Ordinal))
             foreach (var item in Enumerate(subcommand, [.. path, subcommand.Name])) yield return item;
     }
+    /// <summary>
+    /// Parents lists only the direct parent, so the walk continues upward to the root.
+    /// </summary>
+    private static IEnumerable<Command> Ancestors(Command command) =>
+        command.Parents.OfType<Command>().SelectMany(parent => Ancestors(parent).Prepend(parent));
     /// <summary>
     /// Effects are keyed by the space-joined path; any path not listed falls back to the generic
     /// "operation" profile that requires confirmation.
