@@ -231,7 +231,9 @@ public sealed class GraphStandIn : HttpMessageHandler
 
     private static JsonObject? ParseObject(byte[] body)
     {
-        try { return JsonNode.Parse(body) as JsonObject; }
+        // Graph reads request property names without regard to case ("AttachmentItem" or
+        // "attachmentItem").
+        try { return JsonNode.Parse(body, new JsonNodeOptions { PropertyNameCaseInsensitive = true }) as JsonObject; }
         catch (JsonException) { return null; }
     }
 
