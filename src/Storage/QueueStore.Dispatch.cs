@@ -4,7 +4,7 @@ public sealed partial class QueueStore
 {
     /// <summary>
     /// Puts claims left in 'sending' by a stopped dispatcher back to retry, as startup
-    /// reconciliation does, without touching the spool. The dispatcher is the only claimer, so when
+    /// reconciliation does as its first step, without touching the spool. The dispatcher is the only claimer, so when
     /// it starts every 'sending' row belongs to a process that is gone.
     /// </summary>
     public async Task ReleaseStaleClaimsAsync(CancellationToken cancellationToken = default)
