@@ -6,8 +6,45 @@ internal static class StartupEvidence
         "EvmeTec service startup or runtime failed. New SMTP submissions may be unavailable; " +
         "previously accepted mail remains in the durable queue. Inspect Windows SCM, passive doctor and protected local evidence before repair. " +
         "No exception content is recorded.";
-    // Owned by the command line issue.
-    internal static StartupObservation Read(DateTimeOffset since, int max) => throw new NotImplementedException();
+    /// <summary>
+    /// Reads at most <paramref name="max"/> of this service's Application event log entries from
+    /// <paramref name="since"/> on, newest first. The log is read only on Windows; elsewhere, or
+    /// when the log cannot be read, the observation carries no events and says why.
+    /// </summary>
+    internal static StartupObservation Read(DateTimeOffset since, int max)
+    {
+        if (!OperatingSystem.IsWindows())
+            return new([], "Windows event log startup evidence is unavailable on this platform.");
+        var events = new List<StartupEvent>();
+        try
+        {
+            var query = new System.Diagnostics.Eventing.Reader.EventLogQuery("Application", System.Diagnostics.Eventing.Reader.PathType.LogName, Query(since)) { ReverseDirection = true };
+            using var reader = new System.Diagnostics.Eventing.Reader.EventLogReader(query);
+            while (events.Count < max && reader.ReadEvent() is { } record)
+            {
+                using (record)
+                {
+                    // The service's own event-log provider also writes here, so the description is
+                    // sanitized like any other diagnostic detail; a failure event whose message
+                    // resources cannot be resolved falls back to the fixed summary.
+                    string? description = null;
+                    try { description = record.FormatDescription(); }
+                    catch (System.Diagnostics.Eventing.Reader.EventLogException) { }
+                    if (string.IsNullOrWhiteSpace(description) && record.Properties.Count > 0) description = record.Properties[0].Value as string;
+                    events.Add(new StartupEvent(
+                        record.TimeCreated is { } created ? new DateTimeOffset(created.ToUniversalTime(), TimeSpan.Zero) : null,
+                        record.Id,
+                        record.Level,
+                        SensitiveText.DiagnosticDetail(description, record.Id == FailureEventId ? FailureSummary : "No event description is available.")));
+                }
+            }
+        }
+        catch (Exception ex) when (ex is System.Diagnostics.Eventing.Reader.EventLogException or UnauthorizedAccessException or InvalidOperationException)
+        {
+            return new(events, "Windows event log startup evidence is unavailable: " + SensitiveText.DiagnosticDetail(ex.Message, ex.GetType().Name));
+        }
+        return new(events, null);
+    }
 
     internal static void RecordServiceFailure(string stage, Exception error)
     {

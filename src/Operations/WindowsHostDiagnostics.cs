@@ -251,7 +251,9 @@ internal static class WindowsHostDiagnostics
         {
             throw new InvalidOperationException("Administrators do not have the exact FullControl rule on every evmetec ProgramData entry");
         }
-        if (serviceRules[0].Rights != FileSystemRights.Modify)
+        // An allow rule written through FileSystemAccessRule always carries Synchronize, which
+        // every file open asks for, so the service's Modify rule reads back with it.
+        if (serviceRules[0].Rights != (FileSystemRights.Modify | FileSystemRights.Synchronize))
         {
             throw new InvalidOperationException("evmetec service does not have the exact Modify rule on a required ProgramData entry");
         }
