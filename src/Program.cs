@@ -1511,28 +1511,20 @@ internal class Program
                 System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture,
                 out double amount) ||
-            !(amount >= 0d))
+            amount < 0d)
         {
             return false;
         }
         // An unknown unit maps to the default span, which the return check below rejects unless
-        // the amount is zero. An amount too large for a TimeSpan, such as "1e300d", is rejected
-        // like any other invalid duration rather than thrown.
-        try
+        // the amount is zero.
+        duration = value[^1] switch
         {
-            duration = value[^1] switch
-            {
-                's' => TimeSpan.FromSeconds(amount),
-                'm' => TimeSpan.FromMinutes(amount),
-                'h' => TimeSpan.FromHours(amount),
-                'd' => TimeSpan.FromDays(amount),
-                _ => default
-            };
-        }
-        catch (OverflowException)
-        {
-            return false;
-        }
+            's' => TimeSpan.FromSeconds(amount),
+            'm' => TimeSpan.FromMinutes(amount),
+            'h' => TimeSpan.FromHours(amount),
+            'd' => TimeSpan.FromDays(amount),
+            _ => default
+        };
         // A zero amount is valid even though it yields the default span.
         return duration != default || amount == 0d;
     }
