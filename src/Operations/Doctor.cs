@@ -161,16 +161,28 @@ internal sealed class Doctor(AppConfiguration configuration, QueueStore queueSto
         return Pass("out-of-scope-mailbox-denied", "Graph refused sendMail for the out-of-scope mailbox (HTTP 403).");
     }
 
+    /// <summary>
+    /// Asks the licence server about the cached activation, as the validation worker does. When no
+    /// answer comes, intake still follows the cached licence, so the impact is read from it.
+    /// </summary>
     private async Task<DoctorCheck> LicenseAsync(CancellationToken cancellationToken)
     {
-        cancellationToken.ThrowIfCancellationRequested();
-        var state = licenseService.Load();
-        var now = DateTimeOffset.UtcNow;
+        const string action = "Run evmetec license status, then evmetec license activate if the licence was replaced.";
+        LicenseState state;
+        try
+        {
+            state = await licenseService.ValidateAsync(cancellationToken);
+        }
+        catch (Exception error) when (error is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
+        {
+            return Fail("license", "Licence validation failed: " + SensitiveText.DiagnosticDetail(error.Message, error.GetType().Name), action,
+                "still submitted to Microsoft 365",
+                licenseService.AllowsSubmission(DateTimeOffset.UtcNow) ? "continues on the cached licence" : IntakeRefused);
+        }
         var evidence = $"Licence {state.Status}; last validated {state.LastValidatedAt?.ToString("O") ?? "never"}; expires {state.ExpiresAt?.ToString("O") ?? "not set"}.";
-        return await Task.FromResult(LicensePolicy.AllowsSubmission(state, now)
+        return LicensePolicy.AllowsSubmission(state, DateTimeOffset.UtcNow)
             ? Pass("license", evidence)
-            : Fail("license", evidence + " New submissions are not permitted.",
-                "Run evmetec license status, then evmetec license activate if the licence was replaced.", "still submitted to Microsoft 365", IntakeRefused));
+            : Fail("license", evidence + " New submissions are not permitted.", action, "still submitted to Microsoft 365", IntakeRefused);
     }
 
     private async Task<DoctorCheck> QueueAsync(CancellationToken cancellationToken)

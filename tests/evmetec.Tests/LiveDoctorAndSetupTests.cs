@@ -1,6 +1,9 @@
 using System.Net;
 using System.Text.Json;
+using EvmeTec.Graph;
 using EvmeTec.Operations;
+using EvmeTec.Storage;
+using EvmeTec.Stubs;
 
 namespace EvmeTec.Tests;
 
@@ -24,6 +27,84 @@ public sealed class LiveDoctorAndSetupTests : IDisposable
             CertificateThumbprint = Active, AuthorizationState = "ready"
         }
     };
+
+    private async Task<(GraphStandIn Graph, Dictionary<string, DoctorCheck> Checks, int ExitCode)> LiveDoctorAsync(
+        HashSet<string>? allowedMailboxes, Func<string, string, string, CancellationToken, Task<string>>? token = null)
+    {
+        var configuration = Ready(folder);
+        var database = Path.Combine(folder, "state.db");
+        await new QueueStore(database, false).InitializeAsync();
+        File.WriteAllText(Path.Combine(folder, "license.dat"), JsonSerializer.Serialize(
+            new LicenseState("valid", DateTimeOffset.UtcNow.AddDays(-2), null, Guid.NewGuid().ToString(), "key-1")));
+        var graph = new GraphStandIn { AllowedMailboxes = allowedMailboxes };
+        using var graphHttp = new HttpClient(graph);
+        using var licenseHttp = new HttpClient(new RefusingLicenseServer());
+        var checks = await new Doctor(configuration, new QueueStore(database, true),
+            new LicenseService(licenseHttp, configuration, new LicenseProductIdentity(Guid.NewGuid().ToString(), Guid.NewGuid().ToString())),
+            new GraphTransport(graphHttp, "https://graph.test", token ?? ((_, _, _, _) => Task.FromResult("token"))))
+            .RunAsync(CancellationToken.None);
+        return (graph, checks.ToDictionary(check => check.Name), LiveDoctorReport.Create(checks).ExitCode);
+    }
+
+    [Theory]
+    [InlineData(true, "PASS", "Graph refused sendMail for the out-of-scope mailbox (HTTP 403).")]
+    [InlineData(false, "FAIL", "SECURITY GATE FAILED: Graph returned HTTP 202 for the out-of-scope mailbox; expected 403.")]
+    public async Task LiveDoctorProvesTheMailboxScopeAgainstGraph(bool scoped, string outOfScopeStatus, string outOfScopeEvidence)
+    {
+        var (graph, checks, exitCode) = await LiveDoctorAsync(scoped ? ["relay@contoso.example"] : null);
+
+        Assert.Equal(["certificate", "graph-identity", "graph-reachability", "relay-mailbox-allowed", "out-of-scope-mailbox-denied", "license", "queue"], checks.Keys);
+        Assert.All(new[] { "graph-identity", "graph-reachability", "relay-mailbox-allowed", "queue" }, name => Assert.Equal("PASS", checks[name].Status));
+        Assert.Equal((outOfScopeStatus, outOfScopeEvidence), (checks["out-of-scope-mailbox-denied"].Status, checks["out-of-scope-mailbox-denied"].Evidence));
+        Assert.Equal(scoped ? ["relay@contoso.example"] : ["relay@contoso.example", "other@contoso.example"], graph.Sent.Select(sent => sent.Mailbox));
+        // The refusing licence server does not know the key, so new intake is refused.
+        Assert.Equal(("FAIL", "refused"), (checks["license"].Status, checks["license"].NewIntakeImpact));
+        Assert.Equal("FAIL", checks["certificate"].Status);
+        Assert.Equal(1, exitCode);
+    }
+
+    [Fact]
+    public async Task LiveDoctorReportsAThrowingProbeAsARedactedFail()
+    {
+        var (graph, checks, _) = await LiveDoctorAsync(["relay@contoso.example"],
+            (_, _, _, _) => throw new HttpRequestException("token endpoint: access_token=abc123 refused for relay@contoso.example"));
+
+        Assert.All(new[] { "graph-identity", "graph-reachability", "relay-mailbox-allowed", "out-of-scope-mailbox-denied" }, name =>
+        {
+            Assert.Equal("FAIL", checks[name].Status);
+            Assert.Equal("token endpoint: access_token=[REDACTED] refused for [REDACTED_EMAIL]", checks[name].Evidence);
+            Assert.NotNull(checks[name].CorrectiveAction);
+        });
+        Assert.Equal("PASS", checks["queue"].Status);
+        Assert.Empty(graph.Requests);
+    }
+
+    [Theory]
+    [InlineData("ready")]
+    [InlineData("authorization_pending")]
+    public async Task TestDeliveryGoesThroughGraphOnlyWhenAuthorizationIsReady(string state)
+    {
+        var configuration = Ready(folder);
+        configuration.Microsoft365.AuthorizationState = state;
+        var graph = new GraphStandIn { AllowedMailboxes = ["relay@contoso.example"] };
+        using var http = new HttpClient(graph);
+        var transport = new GraphTransport(http, "https://graph.test", (_, _, _, _) => Task.FromResult("token"));
+
+        if (state != "ready")
+        {
+            var error = await Assert.ThrowsAsync<InvalidOperationException>(() =>
+                AdminTestDelivery.SendAsync(configuration, transport, "someone@example.com", CancellationToken.None));
+            Assert.Contains("test delivery is blocked", error.Message);
+            Assert.Empty(graph.Requests);
+            return;
+        }
+        var result = await AdminTestDelivery.SendAsync(configuration, transport, "Someone@Example.com", CancellationToken.None);
+        Assert.Equal(default, result.Kind);
+        var delivered = Assert.Single(graph.Sent);
+        Assert.Equal("relay@contoso.example", delivered.Mailbox);
+        var mime = System.Text.Encoding.UTF8.GetString(delivered.Mime!);
+        Assert.Contains("To: someone@example.com\r\nSubject: evmetec test\r\n", mime);
+    }
 
     [Fact]
     public async Task RotationActivationSavesThenSwapsTheRuntimeIdentity()
