@@ -18,6 +18,8 @@ internal sealed class Doctor(AppConfiguration configuration, QueueStore queueSto
     private const string Retried = "held in the queue and retried automatically";
     private const string IntakeContinues = "continues while spool capacity remains";
     private const string IntakeRefused = "refused";
+    private const string CheckNetwork = "Check outbound HTTPS to graph.microsoft.com and any proxy or firewall on this host.";
+    private const string ActivateLicense = "Run evmetec license status, then evmetec license activate if the licence was replaced.";
     private const string RepairIdentity = "Confirm the tenant and that the active certificate is uploaded to the evmetec Entra application, then rerun evmetec setup microsoft365.";
 
     internal async Task<IReadOnlyList<DoctorCheck>> RunAsync(CancellationToken cancellationToken)
@@ -33,7 +35,7 @@ internal sealed class Doctor(AppConfiguration configuration, QueueStore queueSto
                     identity.CertificateThumbprint!, cancellationToken);
                 return Pass("graph-identity", $"Entra issued a Microsoft Graph token to application {identity.ClientId} with the configured certificate.");
             }, cancellationToken),
-            await CheckAsync("graph-reachability", "Check outbound HTTPS to graph.microsoft.com and any proxy or firewall on this host.",
+            await CheckAsync("graph-reachability", CheckNetwork,
                 Retried, IntakeContinues, async () =>
             {
                 var status = await graphTransport.ProbeReachabilityAsync(identity.TenantId!, identity.ClientId!,
@@ -41,7 +43,7 @@ internal sealed class Doctor(AppConfiguration configuration, QueueStore queueSto
                 return (int)status is >= 200 and < 300
                     ? Pass("graph-reachability", $"Microsoft Graph answered HTTP {(int)status}.")
                     : Fail("graph-reachability", $"Microsoft Graph answered HTTP {(int)status}.",
-                        "Check outbound HTTPS to graph.microsoft.com and any proxy or firewall on this host.", Retried, IntakeContinues);
+                        CheckNetwork, Retried, IntakeContinues);
             }, cancellationToken),
             await CheckAsync("relay-mailbox-allowed", RepairIdentity, Held, IntakeContinues,
                 async () => RelayMailbox(identity, await ProbeAsync(identity, identity.RelayMailbox, cancellationToken)),
@@ -49,7 +51,7 @@ internal sealed class Doctor(AppConfiguration configuration, QueueStore queueSto
             await CheckAsync("out-of-scope-mailbox-denied", RepairIdentity, Held, IntakeContinues,
                 async () => OutOfScopeMailbox(await ProbeAsync(identity, identity.OutOfScopeMailbox, cancellationToken)),
                 cancellationToken),
-            await CheckAsync("license", "Run evmetec license status, then evmetec license activate if the licence was replaced.",
+            await CheckAsync("license", ActivateLicense,
                 "still submitted to Microsoft 365", IntakeRefused, () => LicenseAsync(cancellationToken), cancellationToken),
             await CheckAsync("queue", "Run evmetec status and evmetec logs --since 30m.",
                 Retried, IntakeContinues, () => QueueAsync(cancellationToken), cancellationToken),
@@ -157,7 +159,18 @@ internal sealed class Doctor(AppConfiguration configuration, QueueStore queueSto
 
     private static DoctorCheck OutOfScopeMailbox(HttpStatusCode outOfScope)
     {
-        _ = SetupConfiguration.ResolveGraphAuthorizationState(HttpStatusCode.Accepted, outOfScope);
+        try
+        {
+            _ = SetupConfiguration.ResolveGraphAuthorizationState(HttpStatusCode.Accepted, outOfScope);
+        }
+        catch (InvalidOperationException gate)
+        {
+            // Submission still works here; the fault is that the application can also send as
+            // mailboxes outside the relay scope.
+            return Fail("out-of-scope-mailbox-denied", gate.Message,
+                "Remove every Mail.Send grant of the evmetec application that is not scoped to the relay mailbox (a tenant-wide Microsoft Graph Mail.Send permission or an unscoped Exchange role assignment), then rerun evmetec setup microsoft365.",
+                "submitted, but the application can also send as mailboxes outside the relay scope", IntakeContinues);
+        }
         return Pass("out-of-scope-mailbox-denied", "Graph refused sendMail for the out-of-scope mailbox (HTTP 403).");
     }
 
@@ -167,7 +180,6 @@ internal sealed class Doctor(AppConfiguration configuration, QueueStore queueSto
     /// </summary>
     private async Task<DoctorCheck> LicenseAsync(CancellationToken cancellationToken)
     {
-        const string action = "Run evmetec license status, then evmetec license activate if the licence was replaced.";
         LicenseState state;
         try
         {
@@ -175,14 +187,14 @@ internal sealed class Doctor(AppConfiguration configuration, QueueStore queueSto
         }
         catch (Exception error) when (error is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
-            return Fail("license", "Licence validation failed: " + SensitiveText.DiagnosticDetail(error.Message, error.GetType().Name), action,
+            return Fail("license", "Licence validation failed: " + SensitiveText.DiagnosticDetail(error.Message, error.GetType().Name), ActivateLicense,
                 "still submitted to Microsoft 365",
                 licenseService.AllowsSubmission(DateTimeOffset.UtcNow) ? "continues on the cached licence" : IntakeRefused);
         }
         var evidence = $"Licence {state.Status}; last validated {state.LastValidatedAt?.ToString("O") ?? "never"}; expires {state.ExpiresAt?.ToString("O") ?? "not set"}.";
         return LicensePolicy.AllowsSubmission(state, DateTimeOffset.UtcNow)
             ? Pass("license", evidence)
-            : Fail("license", evidence + " New submissions are not permitted.", action, "still submitted to Microsoft 365", IntakeRefused);
+            : Fail("license", evidence + " New submissions are not permitted.", ActivateLicense, "still submitted to Microsoft 365", IntakeRefused);
     }
 
     private async Task<DoctorCheck> QueueAsync(CancellationToken cancellationToken)
