@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
 using EvmeTec.Policy;
 using EvmeTec.Storage;
 
@@ -26,7 +29,45 @@ internal sealed record AdminDeviceCreated(
 
 internal static class AdminDeviceCreation
 {
-    // Owned by the service start and admin channel issue.
-    internal static Task<AdminDeviceCreated> CreateAsync(AppConfiguration configuration, QueueStore store,
-        AdminDeviceInput input, CancellationToken cancellationToken) => throw new NotImplementedException();
+    // Letters and digits only, so the password can be typed into a device's front panel.
+    private const string PasswordCharacters = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789";
+
+    internal static async Task<AdminDeviceCreated> CreateAsync(AppConfiguration configuration, QueueStore store,
+        AdminDeviceInput input, CancellationToken cancellationToken)
+    {
+        var name = input.Name?.Trim();
+        if (string.IsNullOrEmpty(name)) throw new ArgumentException("A device name is required.");
+        var sender = DevicePolicy.CanonicalizeMailbox(input.Sender);
+        // A recipient value is either a mailbox or a domain; a domain is checked as the domain
+        // part of a mailbox, which is how RecipientsAllowed matches it.
+        var recipients = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var value in input.Recipients ?? [])
+        {
+            var trimmed = value.Trim();
+            recipients.Add(DevicePolicy.IsValidMailbox(trimmed) || DevicePolicy.IsValidMailbox("postmaster@" + trimmed)
+                ? trimmed.ToLowerInvariant()
+                : throw new ArgumentException("Invalid recipient or domain: " + value));
+        }
+        var username = string.IsNullOrWhiteSpace(input.Username) ? null : input.Username.Trim();
+        var password = username is null ? null : RandomNumberGenerator.GetString(PasswordCharacters, 24);
+        var source = input.Source?.Trim() ?? "";
+        var device = new DeviceRule(Guid.NewGuid().ToString("D"), name, source, sender,
+            input.SenderMode, input.RecipientPolicy, recipients)
+        {
+            Username = username,
+            PasswordHash = password is null ? null : DevicePolicy.HashPassword(password),
+            AuthMode = username is null ? DeviceAuthMode.LegacyIp : DeviceAuthMode.UsernamePassword,
+            TlsMode = input.TlsMode ?? DeviceTlsMode.Optional
+        };
+        // The source must be an IPv4 address or CIDR range that SourceAllowed can match: a rule
+        // that does not even admit its own network address would admit nothing.
+        if (!IPAddress.TryParse(source.Split('/')[0], out var network) || network.AddressFamily != AddressFamily.InterNetwork
+            || !DevicePolicy.SourceAllowed(device, network))
+            throw new ArgumentException("--source must be an IPv4 address or CIDR range, for example 192.168.1.20 or 192.168.1.0/24.");
+        if (!Enum.IsDefined(device.SenderMode) || !Enum.IsDefined(device.RecipientPolicy) || !Enum.IsDefined(device.TlsMode))
+            throw new ArgumentException("Invalid device mode.");
+        await store.AddDeviceAsync(device, cancellationToken);
+        return new AdminDeviceCreated(device.Id, device.Name, configuration.Smtp.ListenAddress, configuration.Smtp.Port,
+            sender, username is null ? "none (source address only)" : "SMTP AUTH as " + username, source, password);
+    }
 }
