@@ -80,9 +80,15 @@ public sealed class RunningService : IAsyncLifetime
             // SIGTERM is what the host's console lifetime stops on, as the SCM's stop would be.
             if (!OperatingSystem.IsWindows()) kill(host.Id, 15);
             using var wait = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+            var stopped = true;
             try { await host.WaitForExitAsync(wait.Token); }
-            catch (OperationCanceledException) { host.Kill(entireProcessTree: true); }
+            catch (OperationCanceledException) { host.Kill(entireProcessTree: true); stopped = false; }
+            var code = stopped ? host.ExitCode : -1;
             host.Dispose();
+            Installation.Dispose();
+            // Reported as a class cleanup failure: the service must stop on its own, with exit 0.
+            if (code != 0) throw new InvalidOperationException(stopped ? "ServiceHost stopped with exit code " + code : "ServiceHost did not stop within 30 seconds.");
+            return;
         }
         Installation.Dispose();
     }
