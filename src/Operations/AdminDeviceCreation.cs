@@ -64,8 +64,6 @@ internal static class AdminDeviceCreation
         if (!IPAddress.TryParse(source.Split('/')[0], out var network) || network.AddressFamily != AddressFamily.InterNetwork
             || !DevicePolicy.SourceAllowed(device, network))
             throw new ArgumentException("--source must be an IPv4 address or CIDR range, for example 192.168.1.20 or 192.168.1.0/24.");
-        if (!Enum.IsDefined(device.SenderMode) || !Enum.IsDefined(device.RecipientPolicy) || !Enum.IsDefined(device.TlsMode))
-            throw new ArgumentException("Invalid device mode.");
         await store.AddDeviceAsync(device, cancellationToken);
         return new AdminDeviceCreated(device.Id, device.Name, configuration.Smtp.ListenAddress, configuration.Smtp.Port,
             sender, username is null ? "none (source address only)" : "SMTP AUTH as " + username, source, password);
