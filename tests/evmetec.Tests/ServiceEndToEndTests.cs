@@ -179,7 +179,7 @@ public sealed class ServiceEndToEndTests(RunningService service) : IClassFixture
         Assert.Contains("Diagnostic mode is disabled.", service.Cli("diagnostics", "status").Out);
     }
 
-    [Fact(Skip = "Needs RetainedLogFiles (command line issue); passes with it, remove this Skip on merge.")]
+    [Fact]
     public void SupportBundleHoldsRedactedEntries()
     {
         var result = service.Cli("support-bundle", "create");
@@ -214,6 +214,27 @@ public sealed class ServiceEndToEndTests(RunningService service) : IClassFixture
         var status = await client.StatusAsync();
         Assert.Equal(1, status.QueueMessages);
         Assert.Contains($"bound on 127.0.0.1:{service.SmtpPort}", status.SmtpListener);
+    }
+
+    [Fact]
+    public void LicenseStatusReportsTheUnlicensedState()
+    {
+        var text = service.Cli("license", "status");
+        Assert.True(text.Code == 0, text.Err);
+        Assert.StartsWith("License: not_activated", text.Out);
+        using var json = JsonDocument.Parse(service.Cli("license", "status", "--json").Out);
+        Assert.False(json.RootElement.GetProperty("Activated").GetBoolean());
+    }
+
+    [Fact]
+    public void LicenseActivationFromStandardInputIsRefusedAndCachesNothing()
+    {
+        var result = service.CliWithInput("EVMETEC-TEST-KEY\n", "license", "activate", "--stdin");
+        Assert.Equal(1, result.Code);
+        Assert.Contains("(HTTP 409): This build carries no licensing identity; licence activation is refused.", result.Err);
+        Assert.DoesNotContain("EVMETEC-TEST-KEY", result.Out + result.Err);
+        Assert.False(File.Exists(Path.Combine(service.Installation.DataRoot, "license.dat")));
+        Assert.StartsWith("License: not_activated", service.Cli("license", "status").Out);
     }
 
     [Fact]
