@@ -132,8 +132,8 @@ internal static class PassiveDoctor
         if (LicensePolicy.AllowsSubmission(state, DateTimeOffset.UtcNow))
             return new("licence", "PASS", $"licence is valid (last validation {state.LastValidatedAt:O}, expires {state.ExpiresAt?.ToString("O") ?? "never"})");
         return new("licence", "FAIL", state.Status == "not_activated"
-                ? "licence is not activated; queued mail is not submitted"
-                : $"licence status is {state.Status}; queued mail is not submitted",
+                ? "licence is not activated; new mail is refused"
+                : $"licence status is {state.Status}; new mail is refused",
             "Run evmetec license activate, or evmetec license status once the service runs.");
     }
 
