@@ -13,7 +13,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
-namespace EvmeTec.Tests;
+namespace EvmeTec.Stubs;
 
 public sealed class GraphStandIn : HttpMessageHandler
 {

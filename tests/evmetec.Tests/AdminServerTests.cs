@@ -22,9 +22,11 @@ public sealed class AdminServerTests
 
     [Theory]
     [InlineData("GET", "/status", "good", null, null, 200, "\"running\"")]
+    // A wrong bearer is refused through the running service (exit 3); a missing one is refused here.
     [InlineData("GET", "/status", null, null, null, 401, "credential was refused")]
-    [InlineData("GET", "/status", "wrong", null, null, 401, "credential was refused")]
-    [InlineData("GET", "/status", "good", "localhost", null, 400, "")]
+    // Off Windows HttpListener takes the port from its own endpoint, so only the product's check
+    // refuses a Host that names another port.
+    [InlineData("GET", "/status", "good", "127.0.0.1:1", null, 400, "not valid for the admin channel")]
     [InlineData("GET", "/nowhere", "good", null, null, 404, "No such item")]
     [InlineData("POST", "/devices", "good", null, "oversized", 413, "")]
     // A handler's exceptions come back as readable JSON: bad input 400, a refused state 409.
@@ -46,14 +48,11 @@ public sealed class AdminServerTests
         {
             using var http = new HttpClient();
             using var request = new HttpRequestMessage(new HttpMethod(method), $"http://127.0.0.1:{port}{path}");
-            if (bearer is not null) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearer == "good" ? Token : new string('b', 64));
-            if (host is not null) request.Headers.Host = $"{host}:{port}";
+            if (bearer is not null) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Token);
+            if (host is not null) request.Headers.Host = host;
             if (body is not null) request.Content = new ByteArrayContent(body == "oversized" ? new byte[70_000] : Encoding.UTF8.GetBytes(body));
             using var response = await http.SendAsync(request);
-            // Off Windows HttpListener's own prefix match refuses a foreign Host first, with 404;
-            // either way the request never reaches a handler.
-            if (host is not null) Assert.InRange((int)response.StatusCode, 400, 404);
-            else Assert.Equal(expected, (int)response.StatusCode);
+            Assert.Equal(expected, (int)response.StatusCode);
             Assert.Contains(answer, await response.Content.ReadAsStringAsync());
         }
         finally

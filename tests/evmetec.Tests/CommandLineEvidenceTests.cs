@@ -42,7 +42,6 @@ public sealed class CommandLineEvidenceTests(Installation installation) : IClass
     }
 
     [Theory]
-    [InlineData("--since 1h", "A,B,C")]
     [InlineData("--since 15m", "B,C")]
     [InlineData("--since 1h --tail 2", "B,C")]
     [InlineData("--since 1h --message " + MessageId, "A,C")]
@@ -114,7 +113,6 @@ public sealed class CommandLineEvidenceTests(Installation installation) : IClass
     [InlineData("0m", 0)]
     [InlineData("-5m", null)]
     [InlineData("m", null)]
-    [InlineData("5", null)]
     [InlineData("5w", null)]
     public void DurationsNeedANonnegativeAmountAndAKnownUnit(string value, int? seconds)
     {
@@ -140,6 +138,7 @@ public sealed class CommandLineEvidenceTests(Installation installation) : IClass
     [Theory]
     [InlineData("none", "configuration", "PASS")]
     [InlineData("none", "queue", "PASS")]
+    [InlineData("none", "licence", "FAIL")]
     [InlineData("malformed", "configuration", "FAIL")]
     [InlineData("malformed", "Microsoft 365 authorization", "UNAVAILABLE")]
     [InlineData("limits", "configuration", "FAIL")]

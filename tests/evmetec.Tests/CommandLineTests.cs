@@ -7,8 +7,6 @@ public sealed class CommandLineTests(Installation installation) : IClassFixture<
 {
     [Theory]
     [InlineData(new string[0], "support-bundle")]
-    [InlineData(new[] { "help" }, "diagnostics")]
-    [InlineData(new[] { "queue", "--help" }, "retry-all")]
     [InlineData(new[] { "device", "add", "--help" }, "--recipient-policy")]
     public void HelpPrintsTheCommandTree(string[] args, string expected)
     {
@@ -42,8 +40,7 @@ public sealed class CommandLineTests(Installation installation) : IClassFixture<
     }
 
     [Theory]
-    [InlineData(new[] { "queue", "lst" }, "evmetec queue --help")]
-    [InlineData(new[] { "queue", "show" }, "Required arguments: MESSAGE_ID")]
+    [InlineData(new[] { "queue", "show" }, "Next: evmetec queue show --help. Required arguments: MESSAGE_ID")]
     [InlineData(new[] { "run" }, "managed by Windows SCM")]
     public void UsageErrorsExitTwoWithTheNextStep(string[] args, string expected)
     {

@@ -4,6 +4,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using MimeKit;
 using EvmeTec.Graph;
 using EvmeTec.Storage;
+using EvmeTec.Stubs;
 
 namespace EvmeTec.Tests;
 
@@ -81,19 +82,15 @@ public sealed class GraphDeliveryTests : IDisposable
         Assert.Equal(0, graph.OpenDrafts);
     }
 
-    [Theory]
-    [InlineData(HttpStatusCode.TooManyRequests, DeliveryResultKind.Retry, 30)]
-    [InlineData(HttpStatusCode.Forbidden, DeliveryResultKind.ConfigurationBlocked, null)]
-    public async Task GraphStatusDecidesTheOutcome(HttpStatusCode status, DeliveryResultKind kind, int? retryAfterSeconds)
+    [Fact]
+    public async Task ThrottledSubmissionRetriesAfterTheDelayGraphAsks()
     {
-        graph.Fail(GraphStandIn.On(HttpMethod.Post, "/sendMail"), status, retryAfterSeconds is { } seconds ? TimeSpan.FromSeconds(seconds) : null);
+        graph.Fail(GraphStandIn.On(HttpMethod.Post, "/sendMail"), HttpStatusCode.TooManyRequests, TimeSpan.FromSeconds(30));
         using var mime = Mime("From: scanner@example.com\r\nTo: ops@example.com\r\n\r\nscan\r\n");
 
         var result = await SendAsync(mime);
 
-        Assert.Equal(kind, result.Kind);
-        Assert.Equal(((int)status).ToString(), result.Code);
-        Assert.Equal(retryAfterSeconds is { } delay ? TimeSpan.FromSeconds(delay) : null, result.RetryAfter);
+        Assert.Equal((DeliveryResultKind.Retry, "429", TimeSpan.FromSeconds(30)), (result.Kind, result.Code, result.RetryAfter));
         Assert.Empty(graph.Sent);
     }
 

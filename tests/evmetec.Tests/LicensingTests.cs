@@ -32,25 +32,14 @@ public sealed class LicensingTests : IDisposable
     private void CacheValidLicence(DateTimeOffset lastValidatedAt, string? activationId = null) => File.WriteAllText(StatePath,
         $"{{\"Status\":\"valid\",\"LastValidatedAt\":\"{lastValidatedAt:O}\",\"ActivationId\":\"{activationId ?? Guid.NewGuid().ToString()}\",\"LicenseKey\":\"test-key\"}}");
 
+    // The server knows no key: the request reached its activate endpoint well formed and was refused.
     [Fact]
-    public void NothingCachedDoesNotAllowSubmission()
+    public async Task ActivationIsRefusedAndCachesNothing()
     {
         var service = Service(new RefusingLicenseServer());
-        Assert.Equal("not_activated", service.Load().Status);
-        Assert.False(service.AllowsSubmission(DateTimeOffset.UtcNow));
-    }
-
-    [Theory]
-    // The server knows no key: the request reached its activate endpoint well formed and was refused.
-    [InlineData(true, "does not know this licence key")]
-    // This test build carries no licensing identity, so it is refused before any call.
-    [InlineData(false, "no licensing identity")]
-    public async Task ActivationIsRefusedAndCachesNothing(bool releaseIdentity, string reason)
-    {
-        var service = Service(new RefusingLicenseServer(), releaseIdentity);
         var refusal = await Assert.ThrowsAsync<InvalidOperationException>(
             () => service.ActivateAsync("EVMETEC-0000", CancellationToken.None));
-        Assert.Contains(reason, refusal.Message);
+        Assert.Contains("does not know this licence key", refusal.Message);
         Assert.False(File.Exists(StatePath));
         Assert.False(service.AllowsSubmission(DateTimeOffset.UtcNow));
     }

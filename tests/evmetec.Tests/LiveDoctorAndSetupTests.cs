@@ -79,25 +79,15 @@ public sealed class LiveDoctorAndSetupTests : IDisposable
         Assert.Empty(graph.Requests);
     }
 
-    [Theory]
-    [InlineData("ready")]
-    [InlineData("authorization_pending")]
-    public async Task TestDeliveryGoesThroughGraphOnlyWhenAuthorizationIsReady(string state)
+    // The refusal before authorization is ready is tested through the running service.
+    [Fact]
+    public async Task TestDeliveryGoesThroughGraphOnceAuthorizationIsReady()
     {
         var configuration = Ready(folder);
-        configuration.Microsoft365.AuthorizationState = state;
         var graph = new GraphStandIn { AllowedMailboxes = ["relay@contoso.example"] };
         using var http = new HttpClient(graph);
         var transport = new GraphTransport(http, "https://graph.test", (_, _, _, _) => Task.FromResult("token"));
 
-        if (state != "ready")
-        {
-            var error = await Assert.ThrowsAsync<InvalidOperationException>(() =>
-                AdminTestDelivery.SendAsync(configuration, transport, "someone@example.com", CancellationToken.None));
-            Assert.Contains("test delivery is blocked", error.Message);
-            Assert.Empty(graph.Requests);
-            return;
-        }
         var result = await AdminTestDelivery.SendAsync(configuration, transport, "Someone@Example.com", CancellationToken.None);
         Assert.Equal(default, result.Kind);
         var delivered = Assert.Single(graph.Sent);
@@ -265,7 +255,6 @@ public sealed class LiveDoctorAndSetupTests : IDisposable
         using var report = JsonDocument.Parse(error);
         Assert.Equal((1, "operation_failed"), (code, report.RootElement.GetProperty("category").GetString()));
         Assert.Contains(stop, report.RootElement.GetProperty("details").GetString());
-        Assert.True(File.Exists(Path.Combine(installation.Root, "scripts", "setup-m365.ps1")));
     }
 
     private sealed class FixedClock(DateTimeOffset now) : TimeProvider

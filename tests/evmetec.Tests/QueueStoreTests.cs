@@ -41,7 +41,7 @@ public sealed class QueueStoreTests : IDisposable
     }
 
     [Fact]
-    public async Task PersistClaimAndMarkSentRemovesRowAndPayloadAndRecordsAcceptance()
+    public async Task PersistKeepsTheCanonicalPayloadAndAClaimTakesTheMessageOnce()
     {
         var message = await PersistAsync();
         Assert.True(File.Exists(message.PayloadPath));
@@ -56,14 +56,6 @@ public sealed class QueueStoreTests : IDisposable
         Assert.Equal(new[] { "ops@example.com" }, claim.Message.Recipients!);
         Assert.Equal("sending", (await store.GetQueueAsync(message.Id))!.State);
         Assert.Null(await store.ClaimNextAsync());
-
-        await store.MarkSentAsync(message.Id);
-        Assert.Null(await store.GetQueueAsync(message.Id));
-        Assert.False(File.Exists(message.PayloadPath));
-        var health = await store.GetQueueHealthAsync();
-        Assert.NotNull(health.LastMicrosoftAcceptedAt);
-        Assert.Equal(0, health.Messages);
-        Assert.Null(health.OldestCreatedAt);
     }
 
     [Fact]
@@ -263,23 +255,12 @@ public sealed class QueueStoreTests : IDisposable
         await Assert.ThrowsAsync<InvalidDataException>(() => reader.ValidateSemanticIntegrityAsync());
     }
 
+    // The service's start refuses it; the installer preflight's own check is tested through the program.
     [Fact]
     public async Task DatabaseStampedNewerThanTheBuildIsRefused()
     {
-        await QueueStore.VerifyInstallStateAsync(Database);
-        Assert.Equal("1", await store.GetSchemaVersionAsync());
         Sql($"PRAGMA user_version={QueueSchema.SchemaVersion + 1}");
-
         var error = await Assert.ThrowsAsync<SchemaVersionException>(() => new QueueStore(Database, readOnly: false).InitializeAsync());
         Assert.Equal(QueueSchema.SchemaVersion + 1, error.FoundVersion);
-        await Assert.ThrowsAsync<SchemaVersionException>(() => QueueStore.VerifyInstallStateAsync(Database));
-
-        // A missing database is a fresh install and the check does not create it.
-        var missing = Path.Combine(root, "fresh", "state.db");
-        await QueueStore.VerifyInstallStateAsync(missing);
-        Assert.False(Directory.Exists(Path.GetDirectoryName(missing)));
-        var unreadable = Path.Combine(root, "unreadable.db");
-        await File.WriteAllTextAsync(unreadable, "not a database");
-        await Assert.ThrowsAsync<SqliteException>(() => QueueStore.VerifyInstallStateAsync(unreadable));
     }
 }

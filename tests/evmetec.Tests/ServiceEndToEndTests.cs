@@ -14,9 +14,9 @@ namespace EvmeTec.Tests;
 /// One running service for the whole class: an installation copy with its own data root, a
 /// config.json with SMTP on a spare loopback port, the admin credential, one queued message, and
 /// ServiceHost (the SCM stand-in) started from the copy. The CLI of the same copy talks to it over
-/// the fixed admin port, so only this class may start ServiceHost.
+/// the fixed admin port, so the classes that start ServiceHost share one collection.
 /// </summary>
-public sealed class RunningService : IAsyncLifetime
+public class RunningService : IAsyncLifetime
 {
     public Installation Installation { get; } = new();
     public int SmtpPort { get; } = AdminServerTests.FreePort();
@@ -39,6 +39,7 @@ public sealed class RunningService : IAsyncLifetime
         // The message is persisted before the start, as SMTP intake would have left it.
         var store = new QueueStore(Path.Combine(Installation.DataRoot, "state.db"), false);
         await store.InitializeAsync();
+        await BeforeStartAsync(store, Path.Combine(Installation.DataRoot, "spool"));
         await using (var payload = new MemoryStream("From: scanner@example.com\r\nTo: ops@example.com\r\n\r\nscan\r\n"u8.ToArray()))
             MessageId = (await store.PersistAsync(Path.Combine(Installation.DataRoot, "spool"), "scanner",
                 "scanner@example.com", ["ops@example.com"], payload)).Id;
@@ -70,6 +71,9 @@ public sealed class RunningService : IAsyncLifetime
         }
     }
 
+    /// <summary>What the data root holds before the service starts, besides the queued message.</summary>
+    protected virtual Task BeforeStartAsync(QueueStore store, string spool) => Task.CompletedTask;
+
     [DllImport("libc", SetLastError = true)]
     private static extern int kill(int pid, int signal);
 
@@ -94,6 +98,7 @@ public sealed class RunningService : IAsyncLifetime
     }
 }
 
+[Collection(nameof(RunningService))]
 public sealed class ServiceEndToEndTests(RunningService service) : IClassFixture<RunningService>
 {
     [Fact]
@@ -200,6 +205,22 @@ public sealed class ServiceEndToEndTests(RunningService service) : IClassFixture
     }
 
     [Fact]
+    public void LiveDoctorRunsTheServicesChecksAndExitsOneOnAFailure()
+    {
+        var result = service.Cli("doctor", "--live");
+        Assert.Equal(1, result.Code);
+        Assert.Contains("[PASS] queue: 1 messages", result.Out);
+    }
+
+    [Fact]
+    public void TestDeliveryIsRefusedUntilAuthorizationIsReady()
+    {
+        var result = service.Cli("test", "microsoft365", "--to", "someone@example.com");
+        Assert.Equal(1, result.Code);
+        Assert.Contains("(HTTP 409): Microsoft 365 authorization is not ready; test delivery is blocked", result.Err);
+    }
+
+    [Fact]
     public void CertificateStatusReportsMissingCertificate()
     {
         var result = service.Cli("certificate", "status");
@@ -252,5 +273,48 @@ public sealed class ServiceEndToEndTests(RunningService service) : IClassFixture
         {
             File.WriteAllText(service.TokenPath, token);
         }
+    }
+}
+
+/// <summary>
+/// A service that starts over a message the dispatcher left dead after a permanent failure and a
+/// payload whose row was never written, as a crash between the two leaves it.
+/// </summary>
+public sealed class RecoveringService : RunningService
+{
+    public string DeadId { get; private set; } = "";
+
+    public string OrphanId { get; } = Guid.NewGuid().ToString("D");
+
+    protected override async Task BeforeStartAsync(QueueStore store, string spool)
+    {
+        await using (var payload = new MemoryStream("Subject: scan\r\n\r\nrejected\r\n"u8.ToArray()))
+            DeadId = (await store.PersistAsync(spool, "scanner", "scanner@example.com", ["ops@example.com"], payload)).Id;
+        await store.ClaimNextAsync();
+        await store.MarkFailedAsync(DeadId, permanent: true, "permanent", "400", "rejected by Graph", null);
+        File.WriteAllText(Path.Combine(spool, "root", OrphanId + ".eml"), "committed without a row");
+    }
+}
+
+[Collection(nameof(RunningService))]
+public sealed class QueueRecoveryEndToEndTests(RecoveringService service) : IClassFixture<RecoveringService>
+{
+    [Fact]
+    public void StartupRecordsAnOrphanPayloadAsDeadAndDeleteRemovesIt()
+    {
+        Assert.Contains($"{service.OrphanId}\tdead\t", service.Cli("queue", "list").Out);
+        var delete = service.Cli("queue", "delete", service.OrphanId, "--yes");
+        Assert.True(delete.Code == 0, delete.Err);
+        Assert.DoesNotContain(service.OrphanId, service.Cli("queue", "list").Out);
+        Assert.False(File.Exists(Path.Combine(service.Installation.DataRoot, "spool", "root", service.OrphanId + ".eml")));
+    }
+
+    [Fact]
+    public void RetryAllPutsTheDeadMessageBackInTheQueue()
+    {
+        Assert.Contains("State: dead\n", service.Cli("queue", "show", service.DeadId).Out);
+        var retry = service.Cli("queue", "retry-all", "--yes");
+        Assert.True(retry.Code == 0, retry.Err);
+        Assert.Contains("State: retry\n", service.Cli("queue", "show", service.DeadId).Out);
     }
 }

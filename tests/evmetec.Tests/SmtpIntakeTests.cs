@@ -12,8 +12,8 @@ namespace EvmeTec.Tests;
 
 /// <summary>
 /// Real SMTP sessions against SmtpIngress on an ephemeral loopback port, with devices in a real
-/// QueueStore. No licence state is ever written, so the relay is unlicensed throughout: every
-/// dialogue that reaches DATA must be refused there.
+/// QueueStore. These tests write no licence state, so the relay is unlicensed: every dialogue that
+/// reaches DATA is refused there, except through the crash harness, which licenses its own root.
 /// </summary>
 public sealed class SmtpIntakeTests : IAsyncLifetime
 {
@@ -80,6 +80,26 @@ public sealed class SmtpIntakeTests : IAsyncLifetime
         Assert.Equal((0L, 0L), await store.GetSpoolCapacityTotalsAsync());
         var payloads = Path.Combine(root, "spool", "root");
         Assert.False(Directory.Exists(payloads) && Directory.EnumerateFiles(payloads).Any());
+    }
+
+    [Fact]
+    public async Task LicensedRelayAnswers250OnlyForAMessageQueuedDurably()
+    {
+        // The first commit's harness adds its scanner device and licence under the given root.
+        using var installation = new Installation();
+        using var harness = installation.Start("evmetec.dll", ["__crash-harness", "smtp", root, "never"], new() { ["EVMETEC_CRASH_TEST"] = "1" });
+        var port = int.Parse((await harness.StandardOutput.ReadLineAsync())!.Split(' ')[^1]);
+        var reply = "";
+        await using (var smtp = await Dialogue.OpenAsync(port))
+            foreach (var line in new[] { "EHLO scanner.local", "MAIL FROM:<scanner@example.com>", "RCPT TO:<ops@example.com>", "DATA", "Subject: scan\r\n\r\nscan\r\n." })
+                reply = await smtp.SendAsync(line);
+        harness.Kill(entireProcessTree: true);
+        await harness.WaitForExitAsync();
+
+        Assert.StartsWith("250 2.0.0 queued as ", reply);
+        var id = reply["250 2.0.0 queued as ".Length..];
+        Assert.Equal("queued", (await store.GetQueueAsync(id))?.State);
+        Assert.True(File.Exists(Path.Combine(root, "spool", "root", id + ".eml")));
     }
 
     [Theory]
