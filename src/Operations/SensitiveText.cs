@@ -71,10 +71,12 @@ public static partial class SensitiveText
     private static partial Regex JsonWebToken();
 
     /// <summary>
-    /// The value stops at whitespace, comma or semicolon, so "password=abc;x=1" keeps ";x=1".
+    /// The key may stand in quotes, as in JSON, or after a prefix such as "db_". A quoted value
+    /// runs to its closing quote; any other value stops at whitespace, comma or semicolon, so
+    /// "password=abc;x=1" keeps ";x=1".
     /// </summary>
     [GeneratedRegex(
-        @"\b(client[_-]?secret|access[_-]?token|refresh[_-]?token|oauth[_-]?token|admin[_-]?token|smtp[_-]?password|password|license[_-]?key|api[_-]?key)\s*[:=]\s*[^\s,;]+",
+        @"(?<![A-Za-z0-9])(client[_-]?secret|access[_-]?token|refresh[_-]?token|oauth[_-]?token|admin[_-]?token|smtp[_-]?password|password|license[_-]?key|api[_-]?key)[""']?\s*[:=]\s*(?:""[^""]*""|[^\s,;]+)",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex NamedSecret();
 

@@ -165,7 +165,7 @@ public static class SupportBundle
             using var document = JsonDocument.Parse(line);
             // A line with no timestamp, or one that does not parse as a date, counts as recent;
             // only JSON that fails to parse is left out.
-            return !document.RootElement.TryGetProperty("timestamp", out var value) || !value.TryGetDateTimeOffset(out var timestamp) || timestamp >= cutoff;
+            return document.RootElement.ValueKind != JsonValueKind.Object || !document.RootElement.TryGetProperty("timestamp", out var value) || value.ValueKind != JsonValueKind.String || !value.TryGetDateTimeOffset(out var timestamp) || timestamp >= cutoff;
         }
         catch (JsonException) { return false; }
     }

@@ -96,7 +96,8 @@ public sealed class QueueStore
     }
 
     /// <summary>
-    /// Atomically leases the oldest pending message. Returning <c>null</c> means the queue is empty.
+    /// Atomically leases the oldest pending message, or one whose lease expired while it was
+    /// sending. Returning <c>null</c> means the queue is empty.
     /// The raw RFC822 message stays on disk; only the pointer and lease are stored.
     /// </summary>
     public async Task<DispatchMessage?> LeaseOldestPendingAsync(
@@ -110,12 +111,13 @@ public sealed class QueueStore
         await using (var sel = conn.CreateCommand())
         {
             sel.Transaction = tx;
-            // A row can be leased only when it is pending, its retry time has passed or was never
-            // set, and it holds no unexpired lease. Rows are taken oldest first, and seq breaks
-            // ties between rows created in the same millisecond.
+            // A row can be leased only when it is pending, or sending under a lease whose worker
+            // never recorded a result, its retry time has passed or was never set, and it holds
+            // no unexpired lease. Rows are taken oldest first, and seq breaks ties between rows
+            // created in the same millisecond.
             sel.CommandText = """
                 SELECT id FROM messages
-                WHERE state='pending'
+                WHERE state IN ('pending','sending')
                   AND (next_attempt_at IS NULL OR next_attempt_at <= $now)
                   AND (lease_expires_at IS NULL OR lease_expires_at <= $now)
                 ORDER BY created_at ASC, seq ASC

@@ -79,7 +79,7 @@ public sealed partial class QueueStore
         await using var command = connection.CreateCommand();
         // Candidates match the guards in RetryAsync, so corrupt and orphan entries are skipped
         // here instead of failing the whole run.
-        command.CommandText = "SELECT id FROM messages WHERE state='retry' OR (state='dead' AND COALESCE(last_error_class,'') <> 'corrupted' AND COALESCE(last_error_code,'') <> 'orphan-payload-recovered') ORDER BY created_ms, id";
+        command.CommandText = "SELECT id FROM messages WHERE COALESCE(last_error_code,'') <> 'orphan-payload-recovered' AND (state='retry' OR (state='dead' AND COALESCE(last_error_class,'') <> 'corrupted')) ORDER BY created_ms, id";
         var ids = new List<string>();
         await using (var reader = await command.ExecuteReaderAsync(cancellationToken))
             while (await reader.ReadAsync(cancellationToken)) ids.Add(reader.GetString(0));

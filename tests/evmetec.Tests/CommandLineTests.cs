@@ -26,6 +26,9 @@ public sealed class CommandLineTests(Installation installation) : IClassFixture<
         Assert.Equal("observe", list.GetProperty("effects").GetProperty("profile").GetString());
         Assert.Contains(list.GetProperty("options").EnumerateArray(), option => option.GetProperty("name").GetString() == "--json");
         Assert.Contains(commands, command => command.GetProperty("path").GetString() == "setup microsoft365");
+        // A reversible mutation changes files and removes none.
+        var add = Assert.Single(commands, command => command.GetProperty("path").GetString() == "device add").GetProperty("effects");
+        Assert.Equal((true, false), (add.GetProperty("modifies_file").GetBoolean(), add.GetProperty("removes_file").GetBoolean()));
     }
 
     [Fact]

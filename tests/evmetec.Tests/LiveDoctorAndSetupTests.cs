@@ -229,6 +229,7 @@ public sealed class LiveDoctorAndSetupTests : IDisposable
     {
         var stderr = "Connect-MgGraph: Authorization: Bearer eyJhbGciOi.eyJzdWIiOi.c2lnbmF0dXJl\r\n" +
             "admin relay@contoso.example password=hunter2\n-----BEGIN PRIVATE KEY-----\nMIIEvQIBADANBg\n-----END PRIVATE KEY-----\n\t" +
+            "{\"client_secret\": \"s3cret value\"} DB_PASSWORD=hunter3 " +
             new string('x', 5000);
         var summary = ProvisioningOutput.SafeErrorSummary(stderr);
 
@@ -236,6 +237,8 @@ public sealed class LiveDoctorAndSetupTests : IDisposable
         Assert.Contains("[REDACTED_EMAIL] password=[REDACTED] [REDACTED_PRIVATE_KEY]", summary);
         Assert.DoesNotContain("eyJ", summary);
         Assert.DoesNotContain("MIIEvQ", summary);
+        Assert.Contains("client_secret=[REDACTED]} DB_PASSWORD=[REDACTED]", summary);
+        Assert.DoesNotContain("hunter3", Redactor.Sanitize(stderr));
         Assert.DoesNotContain(summary, character => char.IsControl(character));
         Assert.True(summary.Length <= "Provisioning error: ".Length + 401, summary.Length.ToString());
         Assert.Equal("Provisioning error: PowerShell wrote no error output.", ProvisioningOutput.SafeErrorSummary(" \r\n"));

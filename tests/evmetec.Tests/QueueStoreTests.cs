@@ -177,6 +177,10 @@ public sealed class QueueStoreTests : IDisposable
         Assert.False(File.Exists(temporary));
         await Assert.ThrowsAsync<InvalidOperationException>(() => restarted.RetryAsync(orphanId, CancellationToken.None));
         Assert.Equal(0, await restarted.RetryAllAsync(CancellationToken.None));
+        // Retry-all skips an orphan in retry state as well, instead of failing the run on it.
+        Sql("UPDATE messages SET state='retry' WHERE id=$id", ("$id", orphanId));
+        Assert.Equal(0, await restarted.RetryAllAsync(CancellationToken.None));
+        Sql("UPDATE messages SET state='dead' WHERE id=$id", ("$id", orphanId));
 
         // A second reconciliation finds nothing new.
         await restarted.ReconcileAsync(Spool);
