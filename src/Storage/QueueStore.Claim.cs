@@ -1,6 +1,7 @@
 using System.Data;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
+using EvmeTec.Operations;
 using EvmeTec.Policy;
 using System.Text;
 
@@ -17,9 +18,9 @@ public sealed partial class QueueStore
     public async Task<DispatchMessage?> TryClaimAsync(DateTimeOffset now, CancellationToken cancellationToken)
     {
         await using var connection = await OpenConnectionAsync(cancellationToken);
-        await using var transaction = await connection.BeginTransactionAsync(cancellationToken);
+        await using var transaction = (SqliteTransaction)await connection.BeginTransactionAsync(cancellationToken);
         await using var command = connection.CreateCommand();
-        command.Transaction = (SqliteTransaction)transaction;
+        command.Transaction = transaction;
         command.CommandText = """
             SELECT id,device_id,created_ms,size_bytes,smtp_mail_from,recipient_count,attempt_count,NULL,smtp_rcpt_to,next_attempt_ms FROM messages WHERE state IN ('queued','retry') AND (next_attempt_ms IS NULL OR next_attempt_ms < $now) ORDER BY created_ms, id LIMIT 1
             """;
@@ -33,7 +34,7 @@ public sealed partial class QueueStore
             await queueReader.DisposeAsync();
             await using (var scan = connection.CreateCommand())
             {
-                scan.Transaction = (SqliteTransaction)transaction;
+                scan.Transaction = transaction;
                 scan.CommandText = "SELECT id,next_attempt_ms FROM messages WHERE state IN ('queued','retry') AND next_attempt_ms IS NOT NULL AND (typeof(next_attempt_ms) <> 'integer' OR next_attempt_ms < 0)";
                 scan.Parameters.AddWithValue("$now", now.ToUnixTimeMilliseconds());
                 await using var reader = await scan.ExecuteReaderAsync(cancellationToken);
@@ -54,7 +55,7 @@ public sealed partial class QueueStore
                 // calls.
                 if (malformedId is not null)
                 {
-                    await QuarantineClaimAsync(connection, (SqliteTransaction)transaction, malformedId, "invalid-retry-at", "Queue metadata contains an invalid retry timestamp", cancellationToken);
+                    await QuarantineClaimAsync(connection, transaction, malformedId, "invalid-retry-at", "Queue metadata contains an invalid retry timestamp", cancellationToken);
                     return null;
                 }
                 // Nothing changed, so the read transaction is rolled back rather than committed.
@@ -81,8 +82,8 @@ public sealed partial class QueueStore
         long attempts = attemptsTypeOk ? queueReader.GetInt64(6) : -1;
         // Column 8 holds the retry recipient list; a null value means the original envelope
         // recipients are used.
-        bool nextTypeOk = !queueReader.IsDBNull(8);
-        bool retryRecipientTypeOk = !nextTypeOk || queueReader.GetFieldType(8) == typeof(string);
+        bool hasRecipientList = !queueReader.IsDBNull(8);
+        bool retryRecipientTypeOk = !hasRecipientList || queueReader.GetFieldType(8) == typeof(string);
         var retryRecipients = queueReader.IsDBNull(8) || !retryRecipientTypeOk ? null : ParseRecipients(queueReader.GetString(8));
         bool nextValueOk = queueReader.IsDBNull(9)
             || (queueReader.GetFieldType(9) == typeof(long) && queueReader.GetInt64(9) >= 0);
@@ -92,7 +93,7 @@ public sealed partial class QueueStore
         await queueReader.DisposeAsync();
         if (!nextValueOk)
         {
-            await QuarantineClaimAsync(connection, (SqliteTransaction)transaction, id, "invalid-retry-at", "Queue metadata contains an invalid retry timestamp", cancellationToken);
+            await QuarantineClaimAsync(connection, transaction, id, "invalid-retry-at", "Queue metadata contains an invalid retry timestamp", cancellationToken);
             return null;
         }
         // Rechecks the retry time read from the row itself; the claim is abandoned without changes
@@ -102,27 +103,27 @@ public sealed partial class QueueStore
             await transaction.RollbackAsync(cancellationToken);
             return null;
         }
-        if (!claimColumnTypesOk || !retryRecipientTypeOk || (nextTypeOk && retryRecipients is null))
+        if (!claimColumnTypesOk || !retryRecipientTypeOk || (hasRecipientList && retryRecipients is null))
         {
-            await QuarantineClaimAsync(connection, (SqliteTransaction)transaction, id, "invalid-queue-types", "Queue metadata contains an invalid SQLite storage type", cancellationToken);
+            await QuarantineClaimAsync(connection, transaction, id, "invalid-queue-types", "Queue metadata contains an invalid SQLite storage type", cancellationToken);
             return null;
         }
         if (!claimCreatedValueOk)
         {
-            await QuarantineClaimAsync(connection, (SqliteTransaction)transaction, id, "invalid-created-at", "Queue metadata contains an invalid creation timestamp", cancellationToken);
+            await QuarantineClaimAsync(connection, transaction, id, "invalid-created-at", "Queue metadata contains an invalid creation timestamp", cancellationToken);
             return null;
         }
         // Size is capped at 1099511627776 bytes (1 TiB), recipients at 1 to 1000, and attempts
         // stay below int.MaxValue so the increment to the next attempt cannot overflow when cast
         // to int.
         if (!sizeTypeOk || size < 0 || size > 1099511627776L
-            || !recipientTypeOk || recipients is < 1 or > 1000
+            || !recipientTypeOk || recipients is < 1 or > SetupConfiguration.MaximumRecipients
             || !attemptsTypeOk || attempts is < 0 or >= int.MaxValue
             || !DevicePolicy.IsValidMailbox(sender)
             || string.IsNullOrWhiteSpace(device)
             || device.Length > 64)
         {
-            await QuarantineClaimAsync(connection, (SqliteTransaction)transaction, id, "invalid-queue-metadata", "Queue metadata contains an invalid size, recipient count, attempt count, sender, or draft identifier", cancellationToken);
+            await QuarantineClaimAsync(connection, transaction, id, "invalid-queue-metadata", "Queue metadata contains an invalid size, recipient count, attempt count, sender, or draft identifier", cancellationToken);
             return null;
         }
         var path = PayloadPath(id);
@@ -131,7 +132,7 @@ public sealed partial class QueueStore
         if (!File.Exists(path))
         {
             await using var missing = connection.CreateCommand();
-            missing.Transaction = (SqliteTransaction)transaction;
+            missing.Transaction = transaction;
             missing.CommandText = "UPDATE messages SET state='dead', next_attempt_ms=NULL, last_error_class='corrupted', last_error_code='missing-spool-payload', last_error_text='Accepted spool payload is missing' WHERE id=$id";
             missing.Parameters.AddWithValue("$id", id);
             await missing.ExecuteNonQueryAsync(cancellationToken);
@@ -143,7 +144,7 @@ public sealed partial class QueueStore
         if (IsReparsePoint(path))
         {
             await using var redirected = connection.CreateCommand();
-            redirected.Transaction = (SqliteTransaction)transaction;
+            redirected.Transaction = transaction;
             redirected.CommandText = "UPDATE messages SET state='dead', next_attempt_ms=NULL, last_error_class='corrupted', last_error_code='redirected-spool-payload', last_error_text='Accepted spool payload is a filesystem redirection' WHERE id=$id";
             redirected.Parameters.AddWithValue("$id", id);
             await redirected.ExecuteNonQueryAsync(cancellationToken);
@@ -155,7 +156,7 @@ public sealed partial class QueueStore
         // record aside before sending.
         if (info.Length != size)
         {
-            await QuarantineClaimAsync(connection, (SqliteTransaction)transaction, id, "payload-size-mismatch", "Accepted spool payload length does not match queue metadata", cancellationToken);
+            await QuarantineClaimAsync(connection, transaction, id, "payload-size-mismatch", "Accepted spool payload length does not match queue metadata", cancellationToken);
             return null;
         }
         int recipientCount = (int)recipients;
@@ -165,12 +166,12 @@ public sealed partial class QueueStore
         if (retryRecipients is not null && (retryRecipients.Count != recipientCount
             || !IsCanonicalRecipientSet(retryRecipients)))
         {
-            await QuarantineClaimAsync(connection, (SqliteTransaction)transaction, id, "invalid-envelope-recipients", "Queue metadata contains invalid SMTP envelope recipients", cancellationToken);
+            await QuarantineClaimAsync(connection, transaction, id, "invalid-envelope-recipients", "Queue metadata contains invalid SMTP envelope recipients", cancellationToken);
             return null;
         }
         var message = new QueuedMessage(id, device, created, size, path, sender, recipientCount, retryRecipients);
         await using var update = connection.CreateCommand();
-        update.Transaction = (SqliteTransaction)transaction;
+        update.Transaction = transaction;
         // The state guard keeps this update from overwriting a record whose state is no longer
         // queued or retry, and the previous error fields are cleared for the new attempt.
         update.CommandText = "UPDATE messages SET state='sending', attempt_count=$attempt, last_error_class=NULL, last_error_code=NULL, last_error_text=NULL WHERE id=$id AND state IN ('queued','retry')";

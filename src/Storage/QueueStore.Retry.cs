@@ -18,9 +18,9 @@ public sealed partial class QueueStore
         await using var connection = await OpenConnectionAsync(cancellationToken);
         // The state check and the update share one transaction, so the row cannot change between
         // reading it and resetting it.
-        await using var transaction = await connection.BeginTransactionAsync(cancellationToken);
+        await using var transaction = (SqliteTransaction)await connection.BeginTransactionAsync(cancellationToken);
         await using var read = connection.CreateCommand();
-        read.Transaction = (SqliteTransaction)transaction;
+        read.Transaction = transaction;
         read.CommandText = "SELECT state,last_error_code,last_error_class FROM messages WHERE id=$id";
         read.Parameters.AddWithValue("$id", id);
         string? state = null, code = null, errorClass = null;
@@ -58,7 +58,7 @@ public sealed partial class QueueStore
             EnsureCanonicalPayloadPath(payloadPath, id, requireFile: false);
         }
         await using var command = connection.CreateCommand();
-        command.Transaction = (SqliteTransaction)transaction;
+        command.Transaction = transaction;
         // Clearing next_attempt_ms and the error columns makes the message due at once and drops
         // the reason it failed.
         command.CommandText = """

@@ -186,7 +186,7 @@ public sealed partial class QueueStore
     {
         // Null recipients come only from the count-only overload. Otherwise there must be 1 to
         // 1000 valid mailboxes.
-        if (recipients is not null && (recipients.Count is < 1 or > 1000 || recipients.Any(recipient => !DevicePolicy.IsValidMailbox(recipient))))
+        if (recipients is not null && (recipients.Count is < 1 or > SetupConfiguration.MaximumRecipients || recipients.Any(recipient => !DevicePolicy.IsValidMailbox(recipient))))
             throw new ArgumentException("SMTP envelope recipients must be valid mailboxes.", nameof(recipients));
         string protectedSpool = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(databasePath)!, "spool"));
         // Only the spool directory next to the database is accepted, compared case-insensitively,
@@ -334,7 +334,7 @@ public sealed partial class QueueStore
     /// </summary>
     private static bool IsCanonicalRecipientSet(IReadOnlyList<string> recipients)
     {
-        if (recipients.Count is < 1 or > 1000) return false;
+        if (recipients.Count is < 1 or > SetupConfiguration.MaximumRecipients) return false;
         var unique = new HashSet<string>(StringComparer.Ordinal);
         foreach (string recipient in recipients)
             if (!DevicePolicy.IsValidMailbox(recipient)
@@ -355,11 +355,11 @@ public sealed partial class QueueStore
     {
         using var connection = await OpenConnectionAsync(cancellationToken);
         var (messages, bytes) = await ReadQueueTotalsAsync(connection, includeDead: true, cancellationToken);
-        string temporaryPath = Path.Combine(Path.GetDirectoryName(databasePath)!, "spool", "tmp");
+        string temporaryDirectory = Path.Combine(Path.GetDirectoryName(databasePath)!, "spool", "tmp");
         // A missing temp directory, or one that is a reparse point, adds nothing, so the totals
         // come from the database alone.
-        if (!Directory.Exists(temporaryPath) || IsReparsePoint(temporaryPath)) return (messages, bytes);
-        foreach (string path in Directory.EnumerateFiles(temporaryPath))
+        if (!Directory.Exists(temporaryDirectory) || IsReparsePoint(temporaryDirectory)) return (messages, bytes);
+        foreach (string path in Directory.EnumerateFiles(temporaryDirectory))
             if (TryGetUnownedTemporaryPayloadLength(path, out long length))
             {
                 if (messages < long.MaxValue) messages++;
