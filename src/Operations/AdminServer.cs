@@ -69,7 +69,7 @@ internal sealed partial class AdminServer : IHostedService, IDisposable
 
     // Queue routes are read-only plus explicit retry/remove operations; identifiers and completed
     // response bytes stay bounded under the existing bearer credential and request-deadline model.
-    private async Task<(int Statusus, byte[]? Body)> QueueAsync(string method, string path, CancellationToken cancellationToken)
+    private async Task<(int Status, byte[]? Body)> QueueAsync(string method, string path, CancellationToken cancellationToken)
     {
         if (path == "/queue" || path.StartsWith("/queue?", StringComparison.Ordinal))
         {
@@ -83,7 +83,7 @@ internal sealed partial class AdminServer : IHostedService, IDisposable
             {
                 var words = parameter.Split('=', 2); if (words.Length != 2 || !seen.Add(words[0])) return (400, null);
                 if (words[0] == "limit") { if (!int.TryParse(words[1], out limit) || limit is < 1 or > 1000) return (400, null); }
-                else if (words[0] == "after") { var pair = Uri.UnescapeDataString(words[1]).Split(','); if (pair.Length != 2 || !long.TryParse(pair[0], NumberStyles.None, CultureInfo.InvariantCulture, out after) || after < 0 || !Guid.TryParseExact(pair[1], "D", out var first) || pair[1] != first.ToString("D")) return (400, null); afterId = pair[1]; }
+                else if (words[0] == "after") { var pair = Uri.UnescapeDataString(words[1]).Split(','); if (pair.Length != 2 || !long.TryParse(pair[0], NumberStyles.None, CultureInfo.InvariantCulture, out after) || after < 0 || !Guid.TryParseExact(pair[1], "D", out var cursorId) || pair[1] != cursorId.ToString("D")) return (400, null); afterId = pair[1]; }
                 else if (words[0] == "state") { state = words[1]; if (state is not ("queued" or "retry" or "sending" or "dead")) return (400, null); }
                 else return (400, null);
             }
@@ -113,7 +113,7 @@ internal sealed partial class AdminServer : IHostedService, IDisposable
             : method == "DELETE" ? !await queueStore!.DeleteFinalMessageAsync(parts[2], cancellationToken) ? (404, null) : (200, JsonSerializer.SerializeToUtf8Bytes(new { id = parts[2], deleted = true })) : (405, null);
     }
 
-    private async Task<(int Statusus, byte[]? Body)> DevicesAsync(string method, string path, CancellationToken cancellationToken)
+    private async Task<(int Status, byte[]? Body)> DevicesAsync(string method, string path, CancellationToken cancellationToken)
     {
         if (path == "/devices" || path.StartsWith("/devices?after=", StringComparison.Ordinal))
         {

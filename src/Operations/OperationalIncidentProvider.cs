@@ -57,11 +57,11 @@ internal sealed class OperationalIncidentProvider : ILoggerProvider
             if (text is null) return;
             // Known ids pass through unchanged; otherwise licence maps to 2115, certificate to
             // 2116, and any exception-bearing entry to 2114.
-            var uniqueId = id.Id is 2102 or 2103 or 2105 or 2106 or 2107 or 2108 or 2110 or 2112 or 2200 ? id.Id : _category == LicenseValidationCategory ? 2115 : _category == CertificateExpiryCategory ? 2116 : 2114;
+            var incidentId = id.Id is 2102 or 2103 or 2105 or 2106 or 2107 or 2108 or 2110 or 2112 or 2200 ? id.Id : _category == LicenseValidationCategory ? 2115 : _category == CertificateExpiryCategory ? 2116 : StartupEvidence.FailureEventId;
             // The exception argument is always null and the formatter returns the fixed text, so
             // no caller state reaches the sink; sink failures are swallowed so logging never
             // throws into the caller.
-            try { _target.Log(level, new EventId(uniqueId), text, null, (_, _) => text); } catch { /* best-effort incident export */ }
+            try { _target.Log(level, new EventId(incidentId), text, null, (_, _) => text); } catch { /* best-effort incident export */ }
         }
     }
 }

@@ -10,7 +10,7 @@ public static class OperatorCommandLine
 {
     public static RootCommand Create()
     {
-        var root = new RootCommand("evmetec: SMTP relay from local devices to Microsoft 365.")
+        return new RootCommand("evmetec: SMTP relay from local devices to Microsoft 365.")
         {
             new Option<bool>("--json") { Description = "Write machine-readable JSON.", Recursive = true },
             new Command("version", "Show the product version and licensing identity."),
@@ -86,7 +86,6 @@ public static class OperatorCommandLine
             },
             Setup()
         };
-        return root;
     }
 
     private static Argument<string> MessageId() => new("MESSAGE_ID") { Description = "Message UUID." };

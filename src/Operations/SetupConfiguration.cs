@@ -386,12 +386,12 @@ public static class SetupConfiguration
     }
 
     public static string ResolveGraphAuthorizationState(
-        System.Net.HttpStatusCode allowedMailboxStatus,
-        System.Net.HttpStatusCode outOfScopeMailboxStatus)
+        HttpStatusCode allowedMailboxStatus,
+        HttpStatusCode outOfScopeMailboxStatus)
     {
         // Propagation can make a real allowed mailbox return 403 briefly. Retry while the
         // module/application access is authorization_pending; never send mail then.
-        if (outOfScopeMailboxStatus != System.Net.HttpStatusCode.Forbidden)
+        if (outOfScopeMailboxStatus != HttpStatusCode.Forbidden)
         {
             throw new InvalidOperationException(
                 $"SECURITY GATE FAILED: Graph returned HTTP {(int)outOfScopeMailboxStatus} for the out-of-scope mailbox; expected 403.");
@@ -401,8 +401,8 @@ public static class SetupConfiguration
         // other status is an error.
         return allowedMailboxStatus switch
         {
-            System.Net.HttpStatusCode.Accepted => "ready",
-            System.Net.HttpStatusCode.Forbidden => "authorization_pending",
+            HttpStatusCode.Accepted => "ready",
+            HttpStatusCode.Forbidden => "authorization_pending",
             _ => throw new InvalidOperationException(
                 $"SECURITY GATE FAILED: Graph returned HTTP {(int)allowedMailboxStatus} for the relay mailbox; expected 202 or a propagation-pending 403."),
         };

@@ -27,8 +27,8 @@ public static class SupportBundle
         var now = DateTimeOffset.UtcNow;
         var output = Path.Combine(root, $"evmetec-support-{now:yyyyMMddHHmmssfff}-{Guid.NewGuid():N}.zip");
         var secrets = LoadSecrets(root);
-        await using var archive = new FileStream(output, FileMode.CreateNew, FileAccess.Write, FileShare.None);
-        using var zip = new ZipArchive(archive, ZipArchiveMode.Create);
+        await using var bundleFile = new FileStream(output, FileMode.CreateNew, FileAccess.Write, FileShare.None);
+        using var zip = new ZipArchive(bundleFile, ZipArchiveMode.Create);
         // Microsoft 365 identifiers are reduced to configured/not-configured flags, so tenant,
         // client, mailbox and thumbprint values never appear in the configuration entry.
         var redactedConfiguration = new
@@ -48,7 +48,7 @@ public static class SupportBundle
             },
             configuration.Queue
         };
-        await AddTextAsync(zip, "config-redacted.json", JsonSerializer.Serialize(redactedConfiguration, new JsonSerializerOptions { WriteIndented = true }), cancellationToken);
+        await AddTextAsync(zip, "config-redacted.json", JsonSerializer.Serialize(redactedConfiguration, JsonOptions), cancellationToken);
         string queueEvidence;
         string schemaEvidence;
         try
@@ -66,8 +66,8 @@ public static class SupportBundle
                 Available = true,
                 queue.Messages,
                 queue.Bytes,
-                SpoolEntries = spoolCapacity.Item1,
-                SpoolBytes = spoolCapacity.Item2,
+                SpoolEntries = spoolCapacity.Messages,
+                SpoolBytes = spoolCapacity.Bytes,
                 queue.OldestCreatedAt,
                 queue.RepresentativeMessageFailure,
                 queue.LastMicrosoftAcceptedAt,
@@ -84,8 +84,8 @@ public static class SupportBundle
         }
         await AddTextAsync(zip, "schema-version.txt", schemaEvidence, cancellationToken);
         await AddTextAsync(zip, "queue.json", queueEvidence, cancellationToken);
-        var version = System.Reflection.Assembly.GetEntryAssembly()?.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion
-            ?? System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "unknown";
+        var version = Assembly.GetEntryAssembly()?.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
+            ?? Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "unknown";
         // Anything after the first '+' in the informational version is dropped, leaving for
         // example "1.4.2" from "1.4.2+abc123".
         await AddTextAsync(zip, "version.txt", "evmetec " + version.Split('+', 2)[0] + Environment.NewLine, cancellationToken);
@@ -176,8 +176,7 @@ public static class SupportBundle
         // string.
         var node = JsonNode.Parse(value);
         SanitizeNode(node);
-        var safeValue = node?.ToJsonString() ?? "";
-        return SanitizeText(safeValue, secrets);
+        return SanitizeText(node?.ToJsonString() ?? "", secrets);
     }
 
     private static void SanitizeNode(JsonNode? node)

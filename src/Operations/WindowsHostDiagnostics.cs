@@ -236,18 +236,18 @@ internal static class WindowsHostDiagnostics
         {
             throw new InvalidOperationException("evmetec ProgramData root ownership or inheritance protection is incorrect");
         }
-        DataAclRule[] admin = rules.Where(rule => string.Equals(rule.Principal, administrators, StringComparison.OrdinalIgnoreCase)).ToArray();
+        DataAclRule[] adminRules = rules.Where(rule => string.Equals(rule.Principal, administrators, StringComparison.OrdinalIgnoreCase)).ToArray();
         DataAclRule[] serviceRules = rules.Where(rule => string.Equals(rule.Principal, service, StringComparison.OrdinalIgnoreCase)).ToArray();
         // The entry must carry exactly two rules, one for Administrators and one for the service,
         // and both must be Allow. A third principal, a duplicate rule for either principal, or any
         // Deny rule fails the check.
-        if (rules.Count != 2 || admin.Length != 1 || serviceRules.Length != 1 || rules.Any(rule => !rule.Allow))
+        if (rules.Count != 2 || adminRules.Length != 1 || serviceRules.Length != 1 || rules.Any(rule => !rule.Allow))
         {
             throw new InvalidOperationException("a evmetec ProgramData entry has an unexpected access rule or principal");
         }
         // Rights are compared for equality, so a grant that is broader or narrower than
         // FullControl fails.
-        if (admin[0].Rights != FileSystemRights.FullControl)
+        if (adminRules[0].Rights != FileSystemRights.FullControl)
         {
             throw new InvalidOperationException("Administrators do not have the exact FullControl rule on every evmetec ProgramData entry");
         }
@@ -263,7 +263,7 @@ internal static class WindowsHostDiagnostics
         if (root)
         {
             const InheritanceFlags inheritable = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
-            if ((admin[0].Inheritance != inheritable) || (serviceRules[0].Inheritance != inheritable) ||
+            if ((adminRules[0].Inheritance != inheritable) || (serviceRules[0].Inheritance != inheritable) ||
                 rules.Any(rule => rule.Propagation != PropagationFlags.None))
             {
                 throw new InvalidOperationException("evmetec ProgramData root does not carry the exact inheritable access rules");
