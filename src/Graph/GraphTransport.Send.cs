@@ -101,7 +101,7 @@ public sealed partial class GraphTransport
                 {
                     // A large attachment is uploaded only if the draft does not already hold it, so
                     // an upload whose completion answer was lost is not added twice.
-                    Dictionary<AttachmentIdentity, int>? existing = await ExistingAttachmentNamesAsync(mailbox, draftId, tenantId, clientId, certificateThumbprint, cancellationToken).ConfigureAwait(false);
+                    Dictionary<AttachmentIdentity, int>? existing = await ExistingAttachmentCountsAsync(mailbox, draftId, tenantId, clientId, certificateThumbprint, cancellationToken).ConfigureAwait(false);
                     if (existing is null)
                         return new DeliveryResult(DeliveryResultKind.Retry, "draft-not-found", "Microsoft Graph draft no longer exists");
                     failure = existing.GetValueOrDefault(identity) > added.GetValueOrDefault(identity)

@@ -25,12 +25,12 @@ namespace EvmeTec.Graph;
 public sealed partial class GraphTransport
 {
     [ActivatorUtilitiesConstructor]
-    public GraphTransport(HttpClient httpClient, Microsoft.Extensions.Logging.ILogger<GraphTransport>? logger = null)
+    public GraphTransport(HttpClient httpClient, ILogger<GraphTransport>? logger = null)
         : this(httpClient, "https://graph.microsoft.com", AcquireTokenAsync, logger)
     {
     }
 
-    public GraphTransport(HttpClient httpClient, string graphBaseUrl, Func<string, string, string, CancellationToken, Task<string>> tokenProvider, Microsoft.Extensions.Logging.ILogger<GraphTransport>? logger = null)
+    public GraphTransport(HttpClient httpClient, string graphBaseUrl, Func<string, string, string, CancellationToken, Task<string>> tokenProvider, ILogger<GraphTransport>? logger = null)
     {
         this.httpClient = httpClient;
         if (!Uri.TryCreate(graphBaseUrl, UriKind.Absolute, out Uri? parsed)
@@ -66,7 +66,7 @@ public sealed partial class GraphTransport
     private readonly Uri graphOrigin;
     private readonly string allowedUploadHost;
     private readonly Func<string, string, string, CancellationToken, Task<string>> tokenProvider;
-    private readonly Microsoft.Extensions.Logging.ILogger<GraphTransport>? logger;
+    private readonly ILogger<GraphTransport>? logger;
 
     // Upload sessions deliberately do not carry an Authorization header. Creating
     // the Graph HttpClient with one would cause Microsoft Graph to reject the
@@ -123,7 +123,7 @@ public sealed partial class GraphTransport
     {
         // Shared mailboxes cannot use upload sessions, so anything over 3 MiB (3145728 bytes)
         // fails permanently before any Graph call is made.
-        if (sharedMailbox && sizeBytes > 3145728)
+        if (sharedMailbox && sizeBytes > MimeClassifier.RawMimeLimitBytes)
             return new DeliveryResult(DeliveryResultKind.PermanentFailure, "shared-mailbox-large-message", "Large-message upload sessions are not supported for shared mailboxes.");
         // Classification reads the stream, so it is rewound before and after; a non-seekable
         // stream is passed on at its current position.
@@ -147,7 +147,7 @@ public sealed partial class GraphTransport
             NormalizeRecipients(message, envelopeRecipients);
             await message.WriteToAsync(normalized, cancellationToken).ConfigureAwait(false);
             normalized.Position = 0;
-            if (normalized.Length <= 3145728)
+            if (normalized.Length <= MimeClassifier.RawMimeLimitBytes)
                 return await SendMimeAsync(tenantId, clientId, mailbox, certificateThumbprint, normalized, cancellationToken).ConfigureAwait(false);
             if (sharedMailbox)
                 return new DeliveryResult(DeliveryResultKind.PermanentFailure, "shared-mailbox-large-message", "Large-message upload sessions are not supported for shared mailboxes.");
@@ -189,7 +189,7 @@ public sealed partial class GraphTransport
                 isInline,
                 contentId
             }
-        }, options: (JsonSerializerOptions?)null);
+        });
         using HttpResponseMessage sessionResponse = await SendLoggedAsync(sessionRequest, cancellationToken).ConfigureAwait(false);
         // A missing draft (404) becomes a Retry with the code draft-not-found instead of a
         // configuration failure.
@@ -324,9 +324,9 @@ public sealed partial class GraphTransport
     /// Counts the draft's existing attachments by name and size across every page. Returns null if
     /// the draft is gone (404). Other non-200 responses throw.
     /// </summary>
-    private async Task<Dictionary<AttachmentIdentity, int>?> ExistingAttachmentNamesAsync(string mailbox, string draftId, string tenantId, string clientId, string thumbprint, CancellationToken cancellationToken)
+    private async Task<Dictionary<AttachmentIdentity, int>?> ExistingAttachmentCountsAsync(string mailbox, string draftId, string tenantId, string clientId, string thumbprint, CancellationToken cancellationToken)
     {
-        Dictionary<AttachmentIdentity, int> names = new();
+        Dictionary<AttachmentIdentity, int> counts = new();
         Uri collectionUri = new(
             $"{graphBaseUrl}/v1.0/users/{Uri.EscapeDataString(mailbox)}/messages/{Uri.EscapeDataString(draftId)}/attachments?$select=name,size");
         string? next = collectionUri.AbsoluteUri;
@@ -368,7 +368,7 @@ public sealed partial class GraphTransport
                 AttachmentIdentity identity = new(itemName, itemSize);
                 // This is a count, not a set, because a draft can hold several attachments with
                 // the same name and size.
-                names[identity] = names.GetValueOrDefault(identity) + 1;
+                counts[identity] = counts.GetValueOrDefault(identity) + 1;
             }
             if (!document.RootElement.TryGetProperty("@odata.nextLink", out JsonElement nextLink))
             {
@@ -378,7 +378,7 @@ public sealed partial class GraphTransport
                 throw new JsonException("Attachment collection response contained an invalid continuation link.");
             next = nextLink.GetString();
         }
-        return names;
+        return counts;
     }
 
     private static async Task<byte[]> ReadBoundedBytesAsync(HttpContent content, CancellationToken cancellationToken)
@@ -482,8 +482,7 @@ public sealed partial class GraphTransport
 
     private async Task<HttpResponseMessage> SendLoggedAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
-        Guid clientRequest = Guid.NewGuid();
-        string clientRequestId = clientRequest.ToString();
+        string clientRequestId = Guid.NewGuid().ToString();
         // Each send gets a fresh client-request-id, which is logged next to Graph's request-id so
         // that both sides can be matched up.
         request.Headers.TryAddWithoutValidation("client-request-id", clientRequestId);

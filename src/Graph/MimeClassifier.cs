@@ -100,13 +100,13 @@ public static class MimeClassifier
     /// </summary>
     private static bool HasUnambiguousBody(MimeEntity body)
     {
-        var plain = 0;
+        var plainCount = 0;
         var htmlCount = 0;
         foreach (var part in LeafParts(body))
         {
             // Attachments and Content-ID parts are not body candidates.
             if (part is not TextPart text || part.IsAttachment || !string.IsNullOrWhiteSpace(part.ContentId)) { continue; }
-            if (text.IsPlain && ++plain > 1) { return false; }
+            if (text.IsPlain && ++plainCount > 1) { return false; }
             if (text.IsHtml && ++htmlCount > 1) { return false; }
         }
         return true;

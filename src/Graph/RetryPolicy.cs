@@ -10,17 +10,17 @@ public static class RetryPolicy
         // A delay given by the server is used as is, with no jitter.
         if (serverDelay.HasValue) { return serverDelay.Value; }
         // Attempt 1 or less waits 15 s, rising to a cap of 900 s from attempt 7 on.
-        var ceiling = attempt switch { <= 1 => 15, 2 => 30, 3 => 60, 4 => 120, 5 => 300, 6 => 600, _ => 900 };
+        var baseSeconds = attempt switch { <= 1 => 15, 2 => 30, 3 => 60, 4 => 120, 5 => 300, 6 => 600, _ => 900 };
         // Jitter runs from 0.8 to 1.2; for example 60 s becomes 48 to 72 s.
         var jitter = 0.8 + Random.Shared.NextDouble() * 0.4;
-        return TimeSpan.FromSeconds(ceiling * jitter);
+        return TimeSpan.FromSeconds(baseSeconds * jitter);
     }
 
     public static DateTimeOffset NextAttemptAt(DateTimeOffset createdAt, DateTimeOffset now, int retryWindowHours, int attempt, TimeSpan? serverDelay = null)
     {
-        var hours = TimeSpan.FromHours(retryWindowHours);
+        var window = TimeSpan.FromHours(retryWindowHours);
         // Clamps the deadline to MaxValue so adding the window cannot overflow.
-        var deadline = createdAt > DateTimeOffset.MaxValue - hours ? DateTimeOffset.MaxValue : createdAt + hours;
+        var deadline = createdAt > DateTimeOffset.MaxValue - window ? DateTimeOffset.MaxValue : createdAt + window;
         if (deadline <= now) { return now; }
         var delay = Delay(attempt, serverDelay);
         if (delay <= TimeSpan.Zero) { return now; }

@@ -139,7 +139,7 @@ public sealed class SmtpIngress : IHostedService, IAsyncDisposable
         server.SessionFaulted += (_, args) =>
         {
             ReleaseSession(args.Context);
-            if (!args.Context.Properties.ContainsKey("evmetec.capacity_rejected"))
+            if (!args.Context.Properties.ContainsKey(CapacityRejectedKey))
                 ReportSessionFault();
         };
         serverTask = server.StartAsync(CancellationToken.None);
@@ -336,13 +336,12 @@ internal sealed class PolicyMailboxFilter(
                     "5.7.1 sender not authorized"));
             sourceRules = legacy;
         }
-        var authorized = sourceRules;
         // Exactly one rule must remain; zero or several matching devices both count as a denial,
         // so overlapping rules never give an ambiguous choice.
-        if (authorized.Length != 1)
+        if (sourceRules.Length != 1)
             throw new SmtpResponseException(new SmtpResponse(
                 SmtpReplyCode.MailboxUnavailable, "5.7.1 device authorization denied"));
-        var rule = authorized[0];
+        var rule = sourceRules[0];
         if (!DevicePolicy.SenderAllowed(rule, sender, configuration.Microsoft365.RelayMailbox))
             throw new SmtpResponseException(new SmtpResponse(
                 SmtpReplyCode.MailboxNameNotAllowed, "5.7.1 sender not authorized"));
@@ -371,7 +370,7 @@ internal sealed class PolicyMailboxFilter(
         context.Properties[RecipientCountKey] = 0;
         // The recipient check reads this id, so CanDeliverToAsync denies every recipient if sender
         // acceptance never ran.
-        context.Properties["evmetec.device_id"] = rule.Id;
+        context.Properties[DeviceIdKey] = rule.Id;
         return true;
     }
 
@@ -388,8 +387,8 @@ internal sealed class PolicyMailboxFilter(
         if (rule is null || !DevicePolicy.RecipientsAllowed(rule, [Address(to)]))
             throw new SmtpResponseException(new SmtpResponse(
                 SmtpReplyCode.MailboxUnavailable, "5.7.1 recipient policy denied"));
-        var count = context.Properties.TryGetValue(RecipientCountKey, out var value2) &&
-            value2 is int n ? n : 0;
+        var count = context.Properties.TryGetValue(RecipientCountKey, out var storedCount) &&
+            storedCount is int n ? n : 0;
         // Returning false, rather than throwing, lets the server send its standard refusal for
         // this recipient while keeping the ones already accepted.
         if (count >= configuration.Smtp.MaxRecipients) return false;
@@ -403,7 +402,7 @@ internal sealed class PolicyMailboxFilter(
     {
         // The remote endpoint comes from the property the SmtpServer endpoint listener stores on
         // the session; a missing or non-IP value yields null.
-        if (context.Properties.TryGetValue("EndpointListener:RemoteEndPoint", out var value) &&
+        if (context.Properties.TryGetValue(EndpointListener.RemoteEndPointKey, out var value) &&
             value is IPEndPoint endpoint)
             return endpoint.Address;
         return null;
