@@ -97,7 +97,7 @@ internal class Program
                 {
                     string requested = string.Join(" ",
                         Enumerable.Concat(["evmetec"],
-                            parsedOperatorCommand.CommandResult.Command.Parents.OfType<System.CommandLine.Command>()
+                            parsedOperatorCommand.CommandResult.Command.Parents.OfType<Command>()
                                 .Where(parent => parent is not RootCommand)
                                 .Reverse()
                                 .Select(parent => parent.Name)
@@ -157,9 +157,9 @@ internal class Program
             // mistaken for a subcommand.
             if (parsedOperatorCommand != null)
             {
-                System.CommandLine.Command resolvedCommand = parsedOperatorCommand.CommandResult.Command;
+                Command resolvedCommand = parsedOperatorCommand.CommandResult.Command;
                 string[] commandParts = resolvedCommand.Parents
-                    .OfType<System.CommandLine.Command>()
+                    .OfType<Command>()
                     .Where(parent => parent is not RootCommand)
                     .Reverse()
                     .Select(parent => parent.Name)
@@ -511,7 +511,7 @@ internal class Program
                 }
                 else
                 {
-                    Console.WriteLine("Device added: " + $"{created.name} ({created.id})");
+                    Console.WriteLine($"Device added: {created.name} ({created.id})");
                     Console.WriteLine("SMTP server: " + created.smtpServer);
                     Console.WriteLine("Port: " + created.Port);
                     Console.WriteLine("Sender: " + created.sender);
@@ -675,7 +675,7 @@ internal class Program
                 string key = parsedOperatorCommand!.GetValue<bool>("--stdin")
                     ? await ReadLicenseKeyFromStandardInputAsync()
                     : !json && !Console.IsInputRedirected
-                        ? ReadLicenseKeyFromConsole(
+                        ? ReadHiddenConsoleInput(
                             "License key (input hidden): ",
                             "Use evmetec license activate --stdin for noninteractive activation.")
                         : throw new ArgumentException("Usage: evmetec license activate --stdin");
@@ -1007,11 +1007,10 @@ internal class Program
                     () => WindowsServiceControl.StopIfInstalled("evmetec"),
                     () => WindowsServiceControl.RestartIfInstalled("evmetec"));
                 string intendedAuthorizationState = configuration.Microsoft365.AuthorizationState;
-                // The null! placeholder lets the JSON output carry a null warning for a user
-                // mailbox.
-                string sharedMailboxStatus = configuration.Microsoft365.SharedMailbox
+                // A user mailbox has no warning, so the JSON output carries a null one.
+                string? sharedMailboxWarning = configuration.Microsoft365.SharedMailbox
                     ? "Shared mailbox compatibility mode is active; large-message delivery is disabled."
-                    : null!;
+                    : null;
                 if (json)
                 {
                     Console.WriteLine(OperatorJson.Serialize(new
@@ -1024,16 +1023,16 @@ internal class Program
                         outOfScopeMailbox,
                         mailboxType = configuration.Microsoft365.SharedMailbox ? "shared" : "user",
                         largeMessages = configuration.Microsoft365.LargeMessages,
-                        warning = sharedMailboxStatus, configurationPath = configPath
+                        warning = sharedMailboxWarning, configurationPath = configPath
                     }));
                 }
                 else
                 {
                     Console.WriteLine($"Microsoft 365 metadata written: {configPath}");
                     Console.WriteLine($"Authorization state: {intendedAuthorizationState}");
-                    if (sharedMailboxStatus != null)
+                    if (sharedMailboxWarning != null)
                     {
-                        Console.WriteLine("WARNING: " + sharedMailboxStatus);
+                        Console.WriteLine("WARNING: " + sharedMailboxWarning);
                     }
                 }
                 return;
@@ -1110,7 +1109,7 @@ internal class Program
                         // read by the hidden prompt, which refuses redirected input.
                         string password = Environment.GetEnvironmentVariable(
                             "EVMETEC_SMTP_CERTIFICATE_PASSWORD")
-                            ?? ReadLicenseKeyFromConsole(
+                            ?? ReadHiddenConsoleInput(
                                 "SMTP certificate PFX password: ",
                                 "Set EVMETEC_SMTP_CERTIFICATE_PASSWORD when importing a PFX noninteractively.");
                         CertificateManager.CertificateInstallation imported =
@@ -1414,7 +1413,7 @@ internal class Program
 
     // Prefer platform-owned credential input so ordinary activation never
     // places the token in an argv value or a shell transcript.
-    internal static string ReadLicenseKeyFromConsole(string prompt, string noninteractiveAdvice)
+    internal static string ReadHiddenConsoleInput(string prompt, string noninteractiveAdvice)
     {
         if (Console.IsInputRedirected)
         {

@@ -85,8 +85,7 @@ public static class CrashTestHarness
             await using var payload =
                 new MemoryStream("packaged durability proof"u8.ToArray());
             var message = await store.PersistAsync(
-                Path.Combine(root, "spool"), "probe", "probe@example.com", 1, payload,
-                31457280L, 10000, 5368709120L);
+                Path.Combine(root, "spool"), "probe", "probe@example.com", 1, payload);
             await store.ClaimNextAsync();
             await store.MarkSentAsync(message.Id);
             // Persist, claim and mark-sent should each open a write connection, so fewer than
@@ -112,8 +111,7 @@ public static class CrashTestHarness
             await using var payload = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(
                 "From: scanner@example.com\r\nTo: ops@example.com\r\n\r\ncrash test\r\n"));
             await store.PersistAsync(Path.Combine(root, "spool"), "scanner",
-                "scanner@example.com", ["ops@example.com"], payload,
-                31457280L, 10000, 5368709120L);
+                "scanner@example.com", ["ops@example.com"], payload);
         }
         else if (mode == "smtp")
         {
@@ -143,13 +141,12 @@ public static class CrashTestHarness
         {
             // A message is seeded only into an empty queue, so rerunning on the same root works
             // through whatever an earlier crash left behind.
-            if ((await store.GetQueueTotalsAsync()).Item1 == 0L)
+            if ((await store.GetQueueTotalsAsync()).Messages == 0L)
             {
                 await using var payload = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(
                     "From: scanner@example.com\r\nTo: ops@example.com\r\n\r\ncrash test\r\n"));
                 await store.PersistAsync(Path.Combine(root, "spool"), "scanner",
-                    "scanner@example.com", 1, payload,
-                    31457280L, 10000, 5368709120L);
+                    "scanner@example.com", 1, payload);
             }
             var configuration = Configuration(root, 2525);
 #pragma warning disable CA2000
@@ -159,8 +156,7 @@ public static class CrashTestHarness
 #pragma warning restore CA2000
             var transport = new GraphTransport(http, "https://fake.graph",
                 (_, _, _, _) => Task.FromResult("fake-token"));
-            var dispatcher = new QueueDispatcher(store, transport, configuration, Microsoft.Extensions.Logging.Abstractions.NullLogger<QueueDispatcher>
-.Instance);
+            var dispatcher = new QueueDispatcher(store, transport, configuration, Microsoft.Extensions.Logging.Abstractions.NullLogger<QueueDispatcher>.Instance);
             await dispatcher.StartAsync(CancellationToken.None);
             await Task.Delay(Timeout.InfiniteTimeSpan);
         }
