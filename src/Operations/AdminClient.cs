@@ -21,7 +21,7 @@ internal sealed class AdminClient : IDisposable
         http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
     }
 
-    internal async Task<AdminStatus> StatusAsync() => await GetAsync<AdminStatus>(HttpMethod.Get, "status");
+    internal async Task<AdminStatus> StatusAsync() => await RequestAsync<AdminStatus>(HttpMethod.Get, "status");
 
     internal async Task<byte[]> QueueAsync(string action, string? id, int? limit, string? state = null)
     {
@@ -58,7 +58,7 @@ internal sealed class AdminClient : IDisposable
     }
 
     internal async Task<AdminDeviceCreated> CreateDeviceAsync(AdminDeviceInput input) =>
-        await GetAsync<AdminDeviceCreated>(HttpMethod.Post, "devices", input);
+        await RequestAsync<AdminDeviceCreated>(HttpMethod.Post, "devices", input);
 
     internal async Task<byte[]> DeviceAsync(string action, string? id)
     {
@@ -86,18 +86,18 @@ internal sealed class AdminClient : IDisposable
         : await SendAsync(HttpMethod.Post, "diagnostics/" + action);
 
     internal async Task<IReadOnlyList<DoctorCheck>> DoctorAsync() =>
-        await GetAsync<List<DoctorCheck>>(HttpMethod.Post, "doctor");
+        await RequestAsync<List<DoctorCheck>>(HttpMethod.Post, "doctor");
 
     internal async Task<AdminLicenseStatus> LicenseStatusAsync() =>
-        await GetAsync<AdminLicenseStatus>(HttpMethod.Get, "license");
+        await RequestAsync<AdminLicenseStatus>(HttpMethod.Get, "license");
 
     internal async Task<AdminLicenseStatus> ActivateLicenseAsync(string key) =>
-        await GetAsync<AdminLicenseStatus>(HttpMethod.Post, "license/activate", new AdminServer.LicenseKeyRequest(key));
+        await RequestAsync<AdminLicenseStatus>(HttpMethod.Post, "license/activate", new AdminServer.LicenseKeyRequest(key));
 
     internal async Task<byte[]> CertificateStatusAsync() => await SendAsync(HttpMethod.Get, "certificate");
 
     internal async Task<DeliveryResult> TestDeliveryAsync(string recipient) =>
-        await GetAsync<DeliveryResult>(HttpMethod.Post, "test-delivery", new AdminServer.RecipientRequest(recipient));
+        await RequestAsync<DeliveryResult>(HttpMethod.Post, "test-delivery", new AdminServer.RecipientRequest(recipient));
 
     internal async Task<string> CreateSupportBundleAsync()
     {
@@ -107,7 +107,7 @@ internal sealed class AdminClient : IDisposable
     }
 
     internal async Task<AdminCertificateActivated> ActivateCertificateAsync(string thumbprint) =>
-        await GetAsync<AdminCertificateActivated>(HttpMethod.Post, "certificate/activate", new AdminServer.ThumbprintRequest(thumbprint));
+        await RequestAsync<AdminCertificateActivated>(HttpMethod.Post, "certificate/activate", new AdminServer.ThumbprintRequest(thumbprint));
 
     public void Dispose() => http.Dispose();
 
@@ -119,7 +119,7 @@ internal sealed class AdminClient : IDisposable
         return next.ValueKind == JsonValueKind.Null ? null : next.GetString();
     }
 
-    private async Task<T> GetAsync<T>(HttpMethod method, string path, object? body = null) =>
+    private async Task<T> RequestAsync<T>(HttpMethod method, string path, object? body = null) =>
         JsonSerializer.Deserialize<T>(await SendAsync(method, path, body), JsonOptions)
             ?? throw new InvalidDataException("Invalid administrative response.");
 

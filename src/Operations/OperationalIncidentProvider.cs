@@ -50,7 +50,7 @@ internal sealed class OperationalIncidentProvider : ILoggerProvider
                 2112 => "SMTP listener unavailable after startup. New submissions cannot be accepted; already accepted mail remains durable. Inspect host networking and repair before restarting.",
                 _ when _category == LicenseValidationCategory => "Licence validation requires attention. Inspect cached entitlement status; accepted mail is independent of new-intake licensing.",
                 _ when _category == CertificateExpiryCategory => "Configured certificate requires attention. Inspect certificate status and expiry; preserve accepted mail while repairing identity.",
-                _ when exception is not null => "EvmeTec service startup or runtime failed. New SMTP submissions may be unavailable; previously accepted mail remains in the durable queue. Inspect Windows SCM, passive doctor and protected local evidence before repair. No exception content is recorded.",
+                _ when exception is not null => StartupEvidence.FailureSummary,
                 _ => null
             };
             // Warnings with an unknown id, another category and no exception are not exported.
